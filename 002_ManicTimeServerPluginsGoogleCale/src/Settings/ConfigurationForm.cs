@@ -1,0 +1,5 @@
+namespace ManicTime.Server.Plugins.GoogleCalendar.Settings;
+
+public record ConfigurationForm(
+    string ClientId,
+    string ClientSecret);

@@ -1,0 +1,6 @@
+namespace ManicTime.Server.Plugins.GoogleCalendar;
+
+public class Urls
+{
+    public const string PluginRoot = "googlecalendar";
+}

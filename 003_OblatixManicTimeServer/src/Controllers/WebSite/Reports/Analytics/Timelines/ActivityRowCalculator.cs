@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines
+{
+    public class ActivityRowCalculator
+    {
+        private List<double> _endValues = new List<double>();
+
+        public int GetFirstEmptyRow(double value)
+        {
+            if (_endValues.Count > 0)
+            {
+                for (var i = 0; i <= _endValues.Count - 1; i++)
+                {
+                    if (_endValues[i] <= value)
+                    {
+                        return i;
+                    }
+                }
+
+                return _endValues.Count;
+            }
+
+            return 0;
+        }
+
+        public void Add(int row, double value)
+        {
+            if (row < _endValues.Count)
+            {
+                _endValues[row] = value;
+            }
+            else
+            {
+                _endValues.Add(value);
+            }
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Text;
+using Microsoft.Extensions.FileProviders;
+
+namespace Oblatix.ManicTime.Server.Plugins;
+
+public class IndexFileInfo : IFileInfo
+{
+    private const string BaseHrefAttr = "<base href=\"";
+
+    private readonly string _pathBase;
+
+    public IndexFileInfo(IFileInfo originalFileInfo, string pathBase)
+    {
+        _pathBase = pathBase;
+        OriginalFileInfo = originalFileInfo;
+        Length = originalFileInfo.Length + pathBase.Length - 1;
+        LastModified = DateTimeOffset.Now;
+    }
+
+    public IFileInfo OriginalFileInfo { get; }
+    public bool Exists => true;
+    public long Length { get; }
+    public string? PhysicalPath => null;
+    public string Name => OriginalFileInfo.Name;
+    public DateTimeOffset LastModified { get; }
+    public bool IsDirectory => false;
+
+    public Stream CreateReadStream()
+    {
+        return new MemoryStream(Encoding.UTF8.GetBytes(UpdatePathBase(ReadOriginalFileContent())));
+    }
+
+    private string ReadOriginalFileContent()
+    {
+        using Stream originalStream = OriginalFileInfo.CreateReadStream();
+        using var streamReader = new StreamReader(originalStream);
+        return streamReader.ReadToEnd();
+    }
+
+    private string UpdatePathBase(string fileContent)
+    {
+        int hrefBaseIndex = fileContent.IndexOf(BaseHrefAttr, StringComparison.Ordinal) + BaseHrefAttr.Length;
+        return fileContent.Remove(hrefBaseIndex, 1).Insert(hrefBaseIndex, _pathBase);
+    }
+}

@@ -1,0 +1,23 @@
+using System.Threading;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Microsoft.Extensions.Primitives;
+
+namespace Oblatix.ManicTime.Server.Plugins;
+
+public class PluginActionDescriptorChangeProvider : IActionDescriptorChangeProvider
+{
+    private CancellationTokenSource _tokenSource = new();
+
+    public void NotifyChanged()
+    {
+        _tokenSource.Cancel();
+    }
+
+    public IChangeToken GetChangeToken()
+    {
+        _tokenSource?.Dispose();
+        _tokenSource = new CancellationTokenSource();
+
+        return new CancellationChangeToken(_tokenSource.Token);
+    }
+}
