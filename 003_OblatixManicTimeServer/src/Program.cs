@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Profiling;
+using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>
+/// ManicTimeServer runs the server; "ManicTimeServer setup" runs the setup UI. Both listen on the URL of the settings.
+/// </summary>
+public partial class Program
+{
+    public const string SetupArgument = "setup";
+
+    public static Task Main(string[] args) => Build(args).RunAsync();
+
+    public static bool IsSetup { get; private set; }
+
+    public static WebApplication Build(string[] args)
+    {
+        IsSetup = args.Contains(SetupArgument, StringComparer.OrdinalIgnoreCase);
+        var builder = WebApplication.CreateBuilder(args.Where(a => !a.Equals(SetupArgument, StringComparison.OrdinalIgnoreCase)).ToArray());
+        ServerApp.DataFolder = builder.Configuration["DataFolder"] ?? "Data";
+        builder.WebHost.UseUrls(new WebHostConfiguration(new SettingsFileUpdater().GetSnapshot()).Url);
+        builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+        builder.Host.ConfigureContainer<ContainerBuilder>(containerBuilder => containerBuilder.RegisterAssemblyModules(typeof(Program).Assembly));
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddHttpClient();
+
+        if (IsSetup)
+            ConfigureSetupServices(builder);
+        else
+        {
+            builder.Services.AddControllers(options =>
+                {
+                    options.Filters.Add<ActionProfilerFilter>();
+                    options.Filters.Add<ExceptionStatusFilter>();
+                })
+                .AddNewtonsoftJson();
+            builder.Services.AddAuthorization();
+            ConfigureServerServices(builder);
+        }
+
+        var app = builder.Build();
+        ServerApp.DataFolder = app.Configuration["DataFolder"] ?? "Data";
+        ServerApp.Container = app.Services.GetAutofacRoot();
+        ApplicationLog.LoggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
+
+        if (IsSetup)
+            ConfigureSetupApp(app);
+        else
+        {
+            app.UseMiddleware<RequestProfilerMiddleware>();
+            ConfigureServerApp(app);
+            app.UseAuthentication();
+            app.UseAuthorization();
+            app.MapControllers();
+            StartServer(app);
+        }
+
+        return app;
+    }
+
+    /// <summary>The setup UI's services and pages.</summary>
+    static partial void ConfigureSetupServices(WebApplicationBuilder builder);
+
+    static partial void ConfigureSetupApp(WebApplication app);
+
+    /// <summary>Sign-in and the services of the server's areas.</summary>
+    static partial void ConfigureServerServices(WebApplicationBuilder builder);
+
+    /// <summary>Middleware that runs before authentication, such as the plug-ins' static files.</summary>
+    static partial void ConfigureServerApp(WebApplication app);
+
+    /// <summary>Work done once the server's pipeline is built: plug-in loading, background jobs.</summary>
+    static partial void StartServer(WebApplication app);
+}
