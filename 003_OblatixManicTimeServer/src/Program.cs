@@ -47,7 +47,8 @@ public partial class Program
                 })
                 .AddNewtonsoftJson();
             builder.Services.AddAuthorization();
-            ConfigureServerServices(builder);
+            ConfigureSignIn(builder);
+            ConfigurePluginServices(builder);
         }
 
         var app = builder.Build();
@@ -60,11 +61,12 @@ public partial class Program
         else
         {
             app.UseMiddleware<RequestProfilerMiddleware>();
-            ConfigureServerApp(app);
+            UsePluginFiles(app);
             app.UseAuthentication();
             app.UseAuthorization();
             app.MapControllers();
-            StartServer(app);
+            LoadPlugins(app);
+            StartBackgroundJobs(app);
         }
 
         return app;
@@ -75,12 +77,17 @@ public partial class Program
 
     static partial void ConfigureSetupApp(WebApplication app);
 
-    /// <summary>Sign-in and the services of the server's areas.</summary>
-    static partial void ConfigureServerServices(WebApplicationBuilder builder);
+    /// <summary>The server's sign-in scheme.</summary>
+    static partial void ConfigureSignIn(WebApplicationBuilder builder);
 
-    /// <summary>Middleware that runs before authentication, such as the plug-ins' static files.</summary>
-    static partial void ConfigureServerApp(WebApplication app);
+    static partial void ConfigurePluginServices(WebApplicationBuilder builder);
 
-    /// <summary>Work done once the server's pipeline is built: plug-in loading, background jobs.</summary>
-    static partial void StartServer(WebApplication app);
+    /// <summary>The plug-ins' static files, served before authentication.</summary>
+    static partial void UsePluginFiles(WebApplication app);
+
+    /// <summary>Loads the installed plug-ins once the server's pipeline is built.</summary>
+    static partial void LoadPlugins(WebApplication app);
+
+    /// <summary>The server's background jobs, such as the scheduled mail reports.</summary>
+    static partial void StartBackgroundJobs(WebApplication app);
 }
