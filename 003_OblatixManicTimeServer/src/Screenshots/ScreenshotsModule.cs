@@ -1,0 +1,14 @@
+using Autofac;
+using Oblatix.ManicTime.Shared.Screenshots.Storage;
+
+namespace Oblatix.ManicTime.Server.Screenshots;
+
+public class ScreenshotsModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        _ = builder.RegisterType<ScreenshotsDatabase>().SingleInstance();
+        _ = builder.RegisterType<ScreenshotStorageService>().SingleInstance();
+        _ = builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+    }
+}
