@@ -45,3 +45,9 @@ internal record LicenseKey(LicenseKind Kind, string Product, string Edition)
 
     public static readonly LicenseKey Empty = new(LicenseKind.None, null, null);
 }
+
+internal enum LicenseKind
+{
+    None,
+    Licensed
+}

@@ -179,7 +179,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
             var users = await SetupDatabaseServiceProvider.GetRequiredService<IUserDatabase>()
                 .GetAsync(UserDatabaseQuery.All with { IncludeArchived = false}, cancellationToken).ConfigureAwait(false);
 
-            return users.Length >= (license?.Terms.UserLimit ?? 1);
+            return users.Length >= (license?.Terms.SeatLimit ?? 1);
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -39,7 +39,7 @@ public class LicenseController : Controller
             return null;
         }
 
-        if (licenseStatus.Key.Kind == LicenseType.Trial)
+        if (licenseStatus.Key.Kind == LicenseKind.None)
         {
             return new LicenseViewModel
             {
