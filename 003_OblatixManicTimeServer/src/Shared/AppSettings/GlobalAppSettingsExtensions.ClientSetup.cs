@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -10,9 +11,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings;
 
 public static partial class GlobalAppSettingsExtensions
 {
-    /// <summary>The tracker deployment settings: one camelCase JSON document, read and written in either shape, passwords encrypted.</summary>
-    public const string ClientSettingsKey = "client.settings";
-
+    /// <summary>How the deployment file is kept under ClientSettingsKey: camelCase, read and written in either shape, passwords encrypted.</summary>
     public static readonly JsonSerializer ClientSettingsSerializer = JsonSerializer.Create(new JsonSerializerSettings
     {
         ContractResolver = new CamelCasePropertyNamesContractResolver(),
@@ -52,10 +51,8 @@ public static partial class GlobalAppSettingsExtensions
         var contract = (JsonObjectContract)ClientSettingsSerializer.ContractResolver.ResolveContract(file.GetType());
         foreach (var name in contract.Properties.Where(p => !p.Ignored).Select(p => p.PropertyName))
         {
-            var section = sections[name];
-            if (section == null || section is JObject { Count: 0 })
-                document.Remove(name);
-            else
+            document.Properties().Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList().ForEach(p => p.Remove());
+            if (sections[name] is { } section && section is not JObject { Count: 0 })
                 document[name] = section;
         }
         updater.Set(ClientSettingsKey, document);

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 
 namespace Oblatix.ManicTime.Shared.UserSettings.Dto;
@@ -27,12 +28,6 @@ public class ManicTimeSettings
 public class ManicTimeSettingsUpgrade
 {
     public bool Check { get; set; }
-}
-
-public class LicensingSettings
-{
-    /// <summary>"trial", or the licence name and key on two lines.</summary>
-    public string License { get; set; }
 }
 
 public class PathsSettings

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.UserSettings.Dto;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
