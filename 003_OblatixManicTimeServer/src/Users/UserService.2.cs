@@ -105,13 +105,13 @@ namespace Oblatix.ManicTime.Server.Users
             await _settingService.DeleteByIdAsync(guids[2].ToString(), cancellationToken);
             await _settingService.DeleteByIdAsync(guids[3].ToString(), cancellationToken);
             
-            var timelines = await _timelineService.GetAllAsync(cancellationToken);
+            var timelines = await _timelineService.GetTimelinesAsync(cancellationToken);
             var userTimelines = timelines.Where(x => x.OwnerId == userId);
 
             foreach (var userTimeline in userTimelines)
             {
                 await _settingService.DeleteByIdAsync(userTimeline.UploadToken.ToString(), cancellationToken);
-                await _timelineService.DeleteAsync(userTimeline, cancellationToken);
+                await _timelineService.DeleteTimelineAsync(userTimeline.TimelineKey, "DeleteUser", null, cancellationToken);
             }
         }
 

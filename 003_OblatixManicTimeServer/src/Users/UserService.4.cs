@@ -58,7 +58,7 @@ namespace Oblatix.ManicTime.Server.Users
 			//remove all user timelines
 			var allTimelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
 
-			var timelines = allTimelines.Where(a => a.UserDbId == userId);
+			var timelines = allTimelines.Where(a => a.OwnerId == userId);
 			foreach (var timeline in timelines)
 				await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
 		}
