@@ -282,7 +282,7 @@ public class SetupObsoleteController : Controller
         {
             if (newDeploymentFile.Server != null)
             {
-                newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? null : existingDeploymentFile?.Server.Password;
+                newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? null : existingDeploymentFile?.Server?.Password;
             }
         }
         if (updatePassword == false)
