@@ -17,6 +17,7 @@ namespace Oblatix.ManicTime.Server.Leaves { }
 namespace Oblatix.ManicTime.Server.Multitenancy { }
 namespace Oblatix.ManicTime.Server.Queries { }
 namespace Oblatix.ManicTime.Server.RestModels { }
+namespace Oblatix.ManicTime.Server.Security.Ldap { }
 namespace Oblatix.ManicTime.Server.Security.ServerFeatures { }
 namespace Oblatix.ManicTime.Server.Sessions { }
 namespace Oblatix.ManicTime.Server.Settings { }

@@ -27,7 +27,7 @@ public partial class UserService : IUserService
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
 
-        var isBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var isBelowLimit = await CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false);
 
         var allowedOperationsBuilder = new UsersAllowedOperationsBuilder(
             new UserAllowedOperationsBuilder(authenticationType, currentUserId, isBelowLimit));
@@ -46,7 +46,7 @@ public partial class UserService : IUserService
 
         var encryptedPassword = TripleDesCipher.Encrypt(manicTimeUser.LockSecret);
 
-        var isBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var isBelowLimit = await CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false);
 
         var serverUser = ServerUser.CreateNew(
             "ManicTime", 

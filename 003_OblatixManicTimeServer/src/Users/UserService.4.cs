@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users
 
 			await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
-			await RemoveAllUserReferencesAsync(userId, cancellationToken).ConfigureAwait(false);
+			await RemoveAllUserReferences(userId, cancellationToken).ConfigureAwait(false);
 		}
 
 		private async Task RemoveUserCustomWorkTimeAsync(int userId, CancellationToken cancellationToken)

@@ -10,12 +10,12 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetUsersCurrentUserCanDoOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
+    public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-        var userCountOk = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var userCountOk = await CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false);
         var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, userCountOk));
-        return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.BuildForUser(a));
+        return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.GetAllowedOperations(a));
     }
 
     public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken = default)
@@ -48,7 +48,7 @@ public partial class UserService : IUserService
                     var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false);
                     existingUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails.Name ?? "", null, null, null);
                     
-                    var userCountOk = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+                    var userCountOk = await CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false);
                     
                     if (!userCountOk)
                     {

@@ -11,28 +11,14 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-	{
-		using var task = Profiler.Task(nameof(UserService) + "." + nameof(GetOrCreateUsersAsync));
-
-		var users = new List<ServerUser>();
-		foreach (var userSource in userSources)
-		{
-			var result = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-			users.Add(result.ServerUser);
-		}
-
-		return users.ToArray();
-	}
-
 	public async Task<bool> CanAddNewUsersAsync(CancellationToken cancellationToken)
 	{
-		var license = _licenseReader.GetCurrentLicense();
+		var license = _licenseReader.ResolveLicense();
 		var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with
 		{
 			IncludeArchived = false
 		}, cancellationToken).ConfigureAwait(false);
-		return users.Length < (license?.Terms.MaxUserCount ?? 1);
+		return users.Length < (license?.Terms.SeatLimit ?? 1);
 	}
 
 	public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -66,7 +52,7 @@ public partial class UserService : IUserService
 		}, cancellationToken).ConfigureAwait(false);
 		foreach (var user in dbUsers.Where(a => a.Deleted))
 		{
-			await RemoveAllUserReferencesAsync(user.UserId, cancellationToken);
+			await RemoveAllUserReferences(user.UserId, cancellationToken);
 		}
 	}
 }

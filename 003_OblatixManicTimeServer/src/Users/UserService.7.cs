@@ -83,7 +83,7 @@ namespace Oblatix.ManicTime.Server.Users
                     }
                 }
 
-                await DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken)
+                await RemoveUserCustomWorkTimeAsync(userId, cancellationToken)
                     .ConfigureAwait(false);
 
                 await _screenshotsDiagnosticsService

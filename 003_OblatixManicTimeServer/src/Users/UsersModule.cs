@@ -1,4 +1,7 @@
 using Autofac;
+using Microsoft.Extensions.Hosting;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.Multitenancy;
@@ -19,6 +22,11 @@ namespace Oblatix.ManicTime.Server.Users
             _ = builder.RegisterType<HttpContextUserAccessor>().As<IUserAccessor>().As<IAuthorizationTokenAccessor>().SingleInstance();
             _ = builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
             _ = builder.RegisterType<TenantScopeFactory>().As<ITenantAccessor>().As<ITenantScopeFactory>().SingleInstance();
+            _ = builder.RegisterType<InstallationSecret>().As<IHostedService>().SingleInstance();
+            _ = builder.RegisterType<LeaveService>().SingleInstance();
+            _ = builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+            _ = builder.RegisterType<NotificationService>().SingleInstance();
+            _ = builder.RegisterType<UserService>().As<IUserService>().AsSelf().SingleInstance();
         }
     }
 }

@@ -1,6 +1,8 @@
 using System.Net;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Oblatix.ManicTime.Server;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Users;
@@ -21,14 +23,20 @@ public class SignInProbeController(IUserAccessor userAccessor, IAuthorizationTok
 
 public class SignInTests
 {
+    public const string Route = "ui-api/test/sign-in?operation=EditSettings";
+
+    /// <summary>The server with a route that signs in and asserts the operation it is given.</summary>
+    public static WebApplicationFactory<Program> WithProbe(TestServerFactory factory)
+        => factory.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(SignInTests).Assembly)));
+
     [Fact]
     public async Task BasicCredentialsSignInAndRolesAuthorize()
     {
         using var factory = new TestServerFactory();
-        var server = factory.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(SignInTests).Assembly)));
+        var server = WithProbe(factory);
         var admin = await server.CreateUserAsync("admin@example.com", "secret", administrator: true);
         await server.CreateUserAsync("user@example.com", "pass");
-        const string route = "ui-api/test/sign-in?operation=EditSettings";
+        const string route = Route;
 
         var allowed = await server.CreateClient("admin@example.com", "secret").GetAsync(route);
         Assert.Equal(HttpStatusCode.OK, allowed.StatusCode);
