@@ -10,5 +10,6 @@ public class ScreenshotsModule : Module
         _ = builder.RegisterType<ScreenshotsDatabase>().SingleInstance();
         _ = builder.RegisterType<ScreenshotStorageService>().SingleInstance();
         _ = builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        _ = builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
     }
 }
