@@ -1,0 +1,20 @@
+using System;
+using System.Reactive.Subjects;
+using Autofac;
+using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.ManicTime.Shared.StartupServices;
+
+namespace Oblatix.ManicTime.Server.Setup;
+
+public class SetupModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        _ = builder.RegisterType<SetupDatabaseServiceProvider>().As<ISetupDatabaseServiceProvider>();
+        _ = builder.RegisterType<Subject<LoadingContextChanged>>()
+            .As<IObserver<LoadingContextChanged>>()
+            .As<IObservable<LoadingContextChanged>>()
+            .InstancePerLifetimeScope();
+        _ = builder.RegisterType<StartupServiceController>().SingleInstance();
+    }
+}
