@@ -1,9 +1,15 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Shared.ManicTimeGrammar.QueryEvaluation;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Storage;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 
 namespace Oblatix.ManicTime.Server.Timelines;
 
@@ -25,5 +31,16 @@ public class TimelinesModule : Module
         builder.RegisterType<ActivityReportDatabase>().AsSelf().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
         builder.RegisterType<ReportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<QueryEvaluationService>().As<IQueryEvaluationService>().SingleInstance();
+
+        builder.RegisterType<TimelineServiceHelper>().InstancePerLifetimeScope();
+        builder.RegisterType<TimelineHandlerHelper>().InstancePerLifetimeScope();
+        builder.RegisterType<ActivityService>().InstancePerLifetimeScope();
+        builder.RegisterType<TagEditorService>().InstancePerLifetimeScope();
+        builder.RegisterType<TagImportService>().InstancePerLifetimeScope();
+        builder.RegisterType<ServerTagTimelineService>().InstancePerLifetimeScope();
+        builder.RegisterType<TimelinesViewHelper>().InstancePerLifetimeScope();
+        builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -65,6 +66,8 @@ public class ReportGroup
     public byte[] Icon16 { get; set; }
 
     public bool SkipColor { get; set; }
+
+    public ReportGroup Clone() => (ReportGroup)MemberwiseClone();
 }
 
 /// <summary>A combination of groups, such as the tags of a tag activity ("Project A, Billable").</summary>
@@ -86,6 +89,8 @@ public class ReportGroupList
 
     [JsonIgnore]
     public ReportGroup[] Groups { get; set; } = Array.Empty<ReportGroup>();
+
+    public ReportGroupList Clone() => (ReportGroupList)MemberwiseClone();
 }
 
 public interface IActivityReportDatabase
@@ -166,6 +171,34 @@ public class ActivityReportDatabase : IActivityReportDatabase
         await Groups.UpdateAsync(d => { d.Items.RemoveAll(g => g.TimelineKey == timeline.TimelineKey); }, cancellationToken).ConfigureAwait(false);
         await EntityReportDatabase.DeleteAsync(timeline.PublishKey, cancellationToken).ConfigureAwait(false);
     }
+
+    /// <summary>Removes the parts of the timeline's activities inside the ranges (clock times), splitting those that span a range.</summary>
+    public Task CutAsync(string timelineKey, IEnumerable<(DateTime From, DateTime To)> ranges, CancellationToken cancellationToken)
+        => Activities.UpdateAsync(d =>
+        {
+            foreach (var (from, to) in ranges)
+            {
+                foreach (var activity in d.Items.Where(a => a.TimelineKey == timelineKey && a.StartTime.DateTime < to && a.EndTime.DateTime > from).ToArray())
+                {
+                    if (activity.EndTime.DateTime > to)
+                    {
+                        var rest = activity.Clone();
+                        rest.ActivityId = d.NewId();
+                        rest.StartTime = new DateTimeOffset(to, activity.EndTime.Offset);
+                        d.Items.Add(rest);
+                    }
+
+                    if (activity.StartTime.DateTime < from)
+                    {
+                        activity.EndTime = new DateTimeOffset(from, activity.StartTime.Offset);
+                    }
+                    else
+                    {
+                        d.Items.Remove(activity);
+                    }
+                }
+            }
+        }, cancellationToken);
 }
 
 public class ReportService

@@ -30,4 +30,6 @@ public class ActivityReportActivity
 
     /// <summary>False for the computer's inactive time, null when the timeline does not tell.</summary>
     public bool? IsActive { get; set; }
+
+    public ActivityReportActivity Clone() => (ActivityReportActivity)MemberwiseClone();
 }

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Timelines;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
+using Oblatix.ManicTime.Shared.Screenshots.Storage;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
+
+/// <summary>Users with their devices and the timelines the signed-in user may see, and the rows of a day's activities.</summary>
+public class TimelinesViewHelper
+{
+    private readonly ITimelineService _timelineService;
+    private readonly TimelineServiceHelper _timelineServiceHelper;
+    private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
+    private readonly IUserDatabase _userDatabase;
+    private readonly TeamDatabase _teamDatabase;
+    private readonly IUserAccessor _userAccessor;
+    private readonly IActivityReader _activityReader;
+    private readonly GlobalAppSettings _globalAppSettings;
+    private readonly ScreenshotsDatabase _screenshotsDatabase;
+
+    public TimelinesViewHelper(
+        ITimelineService timelineService,
+        TimelineServiceHelper timelineServiceHelper,
+        TimelineEnvironmentDatabase timelineEnvironmentDatabase,
+        IUserDatabase userDatabase,
+        TeamDatabase teamDatabase,
+        IUserAccessor userAccessor,
+        IActivityReader activityReader,
+        GlobalAppSettings globalAppSettings,
+        ScreenshotsDatabase screenshotsDatabase)
+    {
+        _timelineService = timelineService;
+        _timelineServiceHelper = timelineServiceHelper;
+        _timelineEnvironmentDatabase = timelineEnvironmentDatabase;
+        _userDatabase = userDatabase;
+        _teamDatabase = teamDatabase;
+        _userAccessor = userAccessor;
+        _activityReader = activityReader;
+        _globalAppSettings = globalAppSettings;
+        _screenshotsDatabase = screenshotsDatabase;
+    }
+
+    /// <summary>The users (of the team, or with those ids) with the visible timelines of the types; all types when none are given.</summary>
+    public async Task<UserEnvironmentsViewModel[]> GetUserEnvironmentsAsync(string[] timelineTypes, int? teamId, string[] userIds,
+        bool onlyCurrentUser, bool includeUsersWithoutTimelines, bool includeDeletedUsers, CancellationToken cancellationToken)
+    {
+        IEnumerable<ServerUser> users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = includeDeletedUsers }, cancellationToken).ConfigureAwait(false);
+        if (onlyCurrentUser)
+        {
+            users = users.Where(u => u.UserId == _userAccessor.User.UserId);
+        }
+
+        if (teamId != null)
+        {
+            var team = (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(t => t.TeamId == teamId)
+                       ?? throw new NotFoundException($"Team {teamId} not found.");
+            users = users.Where(u => team.Members.Any(m => m.UserId == u.UserId));
+        }
+
+        if (userIds is { Length: > 0 })
+        {
+            users = users.Where(u => userIds.Contains(u.UserId.ToString()));
+        }
+
+        var timelines = (await _timelineServiceHelper.GetTimelinesVisibleToCurrentUserAsync(await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false))
+            .Where(t => timelineTypes is not { Length: > 0 } || timelineTypes.Contains(t.Schema.Type.Name))
+            .ToLookup(t => t.OwnerId);
+
+        var result = new List<UserEnvironmentsViewModel>();
+        foreach (var user in users.Where(u => includeUsersWithoutTimelines || timelines.Contains(u.UserId)))
+        {
+            result.Add(new UserEnvironmentsViewModel
+            {
+                UserId = user.UserId,
+                DisplayName = user.DisplayName,
+                Archived = user.Archived,
+                Environments = await CreateEnvironmentsAsync(user.UserId, timelines[user.UserId], cancellationToken).ConfigureAwait(false)
+            });
+        }
+
+        return result.ToArray();
+    }
+
+    /// <summary>Leaves out the archived users that have no activity on the day.</summary>
+    public async Task<UserEnvironmentsViewModel[]> FilterOutArchivedUsersWithNoDataAsync(UserEnvironmentsViewModel[] users, DateOnly date, CancellationToken cancellationToken)
+    {
+        var fromTime = date.ToDateTime(TimeOnly.MinValue).Add(_globalAppSettings.GetSnapshot().GetDayStartShift());
+        var result = new List<UserEnvironmentsViewModel>();
+        foreach (var user in users)
+        {
+            var timelineKeys = user.Environments.SelectMany(e => e.Timelines).Select(t => t.TimelineKey).ToArray();
+            if (!user.Archived || await _activityReader.GetAsync(new GetActivitiesQuery.General(timelineKeys, fromTime, fromTime.AddDays(1)), cancellationToken).AnyAsync(cancellationToken).ConfigureAwait(false))
+            {
+                result.Add(user);
+            }
+        }
+
+        return result.ToArray();
+    }
+
+    /// <summary>The user's devices with their timelines; the server's own (tag and external) timelines too with includeServerTimelines.</summary>
+    public async Task<PersonalTimelinesResult> GetPersonalTimelineResultAsync(string userId, bool includeServerTimelines, TimeSpan dayStartShift, CancellationToken cancellationToken)
+    {
+        var ownerId = int.Parse(userId);
+        var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
+            .Where(t => t.OwnerId == ownerId && (includeServerTimelines || t.EnvironmentId != null));
+        return new PersonalTimelinesResult
+        {
+            UserId = userId,
+            Environments = await CreateEnvironmentsAsync(ownerId, timelines, cancellationToken).ConfigureAwait(false),
+            ShiftDayStart = dayStartShift
+        };
+    }
+
+    /// <summary>"ManicTime/Applications" → "Applications".</summary>
+    public static string GetTimelineTypeName(Timeline timeline) => timeline.Schema.Type.Name.Split('/').Last();
+
+    public static void AssignActivityRows(TimelineDetailsActivityViewModel[] activities)
+    {
+        var calculator = new ActivityRowCalculator();
+        foreach (var activity in activities.OrderBy(a => a.StartTime))
+        {
+            activity.Row = calculator.GetFirstEmptyRow(activity.StartTime.Ticks);
+            calculator.Add(activity.Row, activity.EndTime.Ticks);
+        }
+    }
+
+    private async Task<EnvironmentDetailsViewModel[]> CreateEnvironmentsAsync(int userId, IEnumerable<Timeline> timelines, CancellationToken cancellationToken)
+    {
+        var result = new List<EnvironmentDetailsViewModel>();
+        foreach (var environmentTimelines in timelines.GroupBy(t => t.EnvironmentId))
+        {
+            var environmentId = environmentTimelines.Key;
+            var environment = environmentId == null ? null : await _timelineEnvironmentDatabase.GetAsync(environmentId, cancellationToken).ConfigureAwait(false);
+            result.Add(new EnvironmentDetailsViewModel
+            {
+                EnvironmentId = environmentId,
+                DeviceName = environmentTimelines.First().GetDeviceDisplayName(environment),
+                IsVisible = true,
+                HasScreenshots = environmentId != null && await _screenshotsDatabase.GetAsync(userId.ToString(), environmentId, cancellationToken).ConfigureAwait(false) != null,
+                Timelines = environmentTimelines.Select(t => new TimelineDetailsViewModel
+                {
+                    TimelineKey = t.TimelineKey,
+                    TimelineTypeName = t.Schema.Type.Name,
+                    TimelineTypeDisplayName = GetTimelineTypeName(t)
+                }).ToArray()
+            });
+        }
+
+        return result.ToArray();
+    }
+}
