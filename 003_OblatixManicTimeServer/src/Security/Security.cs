@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Security;
-using System.Security.Claims;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
