@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.Plugins.Connections;
 using Oblatix.ManicTime.Server.Plugins.Scheduler;
 using Oblatix.ManicTime.Server.Plugins.TagSources;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 
 namespace Oblatix.ManicTime.Server.Plugins;
 
@@ -19,5 +20,6 @@ public class PluginsModule : Module
         _ = builder.RegisterType<TagSourceRegistry>().SingleInstance();
         _ = builder.RegisterType<TagSourceReader>().SingleInstance();
         _ = builder.RegisterType<PluginSchedulerRegistry>().SingleInstance();
+        _ = builder.RegisterType<TimelineSourceRegistry>().SingleInstance();
     }
 }
