@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -16,8 +17,13 @@ namespace Oblatix.ManicTime.Server;
 
 public partial class Program
 {
+    /// <summary>The static web assets (the Blazor script) of the build output, found from the server's own assembly name.</summary>
+    private static readonly string StaticWebAssetsManifest = Path.Combine(AppContext.BaseDirectory, typeof(Program).Assembly.GetName().Name + ".staticwebassets");
+
     static partial void ConfigureSetupServices(WebApplicationBuilder builder)
     {
+        builder.WebHost.UseSetting(WebHostDefaults.StaticWebAssetsKey, StaticWebAssetsManifest + ".runtime.json");
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddCascadingAuthenticationState();
         builder.Services.AddAuthentication(SetupSignInHandler.SchemeName)
@@ -33,7 +39,7 @@ public partial class Program
         app.UseAuthentication();
         app.UseAuthorization();
         app.UseAntiforgery();
-        app.MapStaticAssets(Path.Combine(AppContext.BaseDirectory, typeof(Program).Assembly.GetName().Name + ".staticwebassets.endpoints.json"));
+        app.MapStaticAssets(StaticWebAssetsManifest + ".endpoints.json");
         app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Reactive.Subjects;
 using Autofac;
+using Oblatix.ManicTime.Server.Security.SecurityTypes;
 using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages;
+using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Server.Setup;
@@ -16,5 +19,8 @@ public class SetupModule : Module
             .As<IObservable<LoadingContextChanged>>()
             .InstancePerLifetimeScope();
         _ = builder.RegisterType<StartupServiceController>().SingleInstance();
+        _ = builder.RegisterType<SecurityServiceFactory>().SingleInstance();
+        _ = builder.RegisterType<SetupAdministrationService>();
+        _ = builder.RegisterType<AddAdministratorConfigSummary>().As<IConfigSummary>();
     }
 }

@@ -2,10 +2,14 @@ using System.Net;
 using System.Net.Sockets;
 using Bunit;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Oblatix.ManicTime.Server;
+using SetupIndex = Oblatix.ManicTime.Server.Setup.Pages.Index.Index;
+using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.ManicTime.Server.Setup.Pages.Exit;
+using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests.Setup;
@@ -68,6 +72,57 @@ public class SetupTests
 
         exit.WaitForAssertion(() => Assert.Contains("Start ManicTime Server", exit.Markup));
         Assert.Contains(Path.Combine(Directory.GetCurrentDirectory(), "ManicTimeServer"), exit.Markup);
-        exit.WaitForAssertion(() => Assert.True(lifetime.ApplicationStopping.IsCancellationRequested), TimeSpan.FromSeconds(10));
+        await Task.Delay(-1, lifetime.ApplicationStopping).ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private static async Task AddAsync(IRenderedComponent<AddAdministrator> page, string email, string password, string confirmPassword)
+    {
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("button"), b => b.TextContent == "Add administrator"));
+        await page.InvokeAsync(() =>
+        {
+            page.Find("#email").Change(email);
+            page.Find("#pass").Change(password);
+            page.Find("#confirmPass").Change(confirmPassword);
+        });
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == "Add administrator").ClickAsync(new MouseEventArgs()));
+    }
+
+    [Fact]
+    public async Task AddAdministratorValidatesTheFormAndAddsTheAdministrator()
+    {
+        await using var setup = new SetupHost();
+        var overview = setup.Pages.Render<SetupIndex>();
+        overview.WaitForAssertion(() => Assert.Contains("alert-warning", overview.Find(".setting-box").ClassName));
+        Assert.Equal("0", overview.Find(".setting-content b").TextContent);
+        var page = setup.Pages.Render<AddAdministrator>();
+
+        await AddAsync(page, "", "", "");
+        page.WaitForAssertion(() => Assert.Contains("red", page.Find("#email").GetAttribute("style")));
+        await AddAsync(page, "admin@example.com", "secret", "other");
+        page.WaitForAssertion(() => Assert.Contains("Passwords must match.", page.Markup));
+        await AddAsync(page, "admin@example.com", "secret", "secret");
+        page.WaitForAssertion(() => Assert.Equal("admin@example.com", page.Find("textarea").TextContent));
+
+        overview = setup.Pages.Render<SetupIndex>();
+        overview.WaitForAssertion(() => Assert.Equal("1", overview.Find(".setting-content b").TextContent));
+        Assert.DoesNotContain("alert-warning", overview.Find(".setting-box").ClassName);
+    }
+
+    [Fact]
+    public async Task AnAdministratorAddedOverTheSeatLimitIsArchivedAfterConfirmation()
+    {
+        await using var setup = new SetupHost();
+        var confirm = setup.Pages.JSInterop.Setup<bool>("confirm", _ => true);
+        confirm.SetResult(true);
+        var page = setup.Pages.Render<AddAdministrator>();
+        foreach (var email in new[] { "first@example.com", "second@example.com" })
+        {
+            await AddAsync(page, email, "secret", "secret");
+            page.WaitForAssertion(() => Assert.Contains(email, page.Find("textarea").TextContent));
+        }
+
+        var users = await setup.App.Services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(CancellationToken.None);
+        Assert.Single(confirm.Invocations);
+        Assert.Equal(new[] { false, true }, users.OrderBy(u => u.UserId).Select(u => u.Archived));
     }
 }
