@@ -12,9 +12,6 @@ internal class LicenseProvider
         this.licenseDataProvider = licenseDataProvider;
     }
 
-    /// <summary>True while the server runs unlicensed, after the trial choice.</summary>
-    public bool IsTrial => ResolveLicense()?.Key.Kind == LicenseKind.None;
-
     public LicenseState ResolveLicense()
     {
         var settings = GlobalAppSettingsExtensions.GetClientSettings(globalAppSettings.GetSnapshotForGlobalScope()).DeserializeGlobal().Licensing;
