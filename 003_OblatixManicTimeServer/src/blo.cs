@@ -1,3 +1,4 @@
+#pragma warning disable CS8981 // the licence code names this class in lower case
 using System;
 
 /// <summary>The texts the licence code and its ciphers use.</summary>

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Bunit;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -94,6 +95,9 @@ public class SetupTests
         var overview = setup.Pages.Render<SetupIndex>();
         overview.WaitForAssertion(() => Assert.Contains("alert-warning", overview.Find(".setting-box").ClassName));
         Assert.Equal("0", overview.Find(".setting-content b").TextContent);
+        await overview.InvokeAsync(() => overview.FindAll("button").Single(b => b.TextContent == "Exit").ClickAsync(new MouseEventArgs()));
+        Assert.Contains("Administrators", (string)setup.Pages.JSInterop.VerifyInvoke("confirm").Arguments[0]);
+        Assert.DoesNotContain("exit", setup.Pages.Services.GetRequiredService<NavigationManager>().Uri);
         var page = setup.Pages.Render<AddAdministrator>();
 
         await AddAsync(page, "", "", "");
