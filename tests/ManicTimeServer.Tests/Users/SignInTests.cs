@@ -1,55 +1,42 @@
 using System.Net;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Oblatix.ManicTime.Server;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
 using Xunit;
 
 namespace ManicTimeServer.Tests.Users;
 
-[Route("ui-api/test/sign-in")]
-public class SignInProbeController(IUserAccessor userAccessor, IAuthorizationTokenAccessor tokenAccessor) : Controller
-{
-    [Authorize, HttpGet]
-    public string Get(Operation operation)
-    {
-        tokenAccessor.Token.AssertAuthorized(operation);
-        return userAccessor.User.Username;
-    }
-}
-
 public class SignInTests
 {
-    public const string Route = "ui-api/test/sign-in?operation=EditSettings";
-
-    /// <summary>The server with a route that signs in and asserts the operation it is given.</summary>
-    public static WebApplicationFactory<Program> WithProbe(TestServerFactory factory)
-        => factory.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(SignInTests).Assembly)));
+    /// <summary>A route that asserts an operation only administrators have (Operation.CreateSetup).</summary>
+    public const string Route = "ui-api/setup";
 
     [Fact]
     public async Task BasicCredentialsSignInAndRolesAuthorize()
     {
-        using var factory = new TestServerFactory();
-        var server = WithProbe(factory);
-        var admin = await server.CreateUserAsync("admin@example.com", "secret", administrator: true);
+        using var server = new TestServerFactory();
+        var adminUser = await server.CreateUserAsync("admin@example.com", "secret", administrator: true);
         await server.CreateUserAsync("user@example.com", "pass");
-        const string route = Route;
 
-        var allowed = await server.CreateClient("admin@example.com", "secret").GetAsync(route);
-        Assert.Equal(HttpStatusCode.OK, allowed.StatusCode);
-        Assert.Equal("admin@example.com", await allowed.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.Forbidden, (await server.CreateClient("user@example.com", "pass").GetAsync(route)).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await server.CreateClient("admin@example.com", "secret").GetAsync("ui-api/test/sign-in?operation=ModifyNotAllowed")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("admin@example.com", "wrong").GetAsync(route)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient().GetAsync(route)).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await server.CreateClient("admin@example.com", "secret").GetAsync(Route)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.CreateClient("user@example.com", "pass").GetAsync(Route)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("admin@example.com", "wrong").GetAsync(Route)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient().GetAsync(Route)).StatusCode);
+
+        // ModifyNotAllowed only in demo mode: checkUser then accepts any client user (ClientValidStatus.Success = 0, Invalid = 1).
+        var admin = server.CreateClient("admin@example.com", "secret");
+        Assert.Equal("1", await admin.GetStringAsync(Route + "/checkUser?clientUsername="));
+        using (var updater = await server.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        {
+            updater.Set("demo.enabled", true);
+            await updater.CommitAsync();
+        }
+        Assert.Equal("0", await admin.GetStringAsync(Route + "/checkUser?clientUsername="));
 
         var users = server.Services.GetRequiredService<IUserDatabase>();
-        await users.SaveAsync(admin.Lock("secret-of-activation"), CancellationToken.None);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("admin@example.com", "secret").GetAsync(route)).StatusCode);
-        await users.SaveAsync(admin.Archive(), CancellationToken.None);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("admin@example.com", "secret").GetAsync(route)).StatusCode);
+        await users.SaveAsync(adminUser.Lock("secret-of-activation"), CancellationToken.None);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("admin@example.com", "secret").GetAsync(Route)).StatusCode);
+        await users.SaveAsync(adminUser.Archive(), CancellationToken.None);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("admin@example.com", "secret").GetAsync(Route)).StatusCode);
     }
 }

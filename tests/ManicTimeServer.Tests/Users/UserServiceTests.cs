@@ -1,7 +1,5 @@
 using System.Net;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
@@ -16,17 +14,16 @@ namespace ManicTimeServer.Tests.Users;
 public class UserServiceTests : IDisposable
 {
     private static readonly ResourceRoleKey Administrators = new(ResourceKey.Server, ServerRole.Administrator.ServerRoleId);
-    private readonly TestServerFactory _factory = new();
-    private readonly WebApplicationFactory<Program> _server;
+    private const HttpStatusCode SignedIn = HttpStatusCode.NoContent;
+    private readonly TestServerFactory _server = new();
     private readonly UserService _users;
 
     public UserServiceTests()
     {
-        _server = SignInTests.WithProbe(_factory);
         _users = _server.Services.GetRequiredService<UserService>();
     }
 
-    public void Dispose() => _factory.Dispose();
+    public void Dispose() => _server.Dispose();
 
     private T Get<T>() => _server.Services.GetRequiredService<T>();
 
@@ -42,7 +39,7 @@ public class UserServiceTests : IDisposable
 
         Assert.Null(await _users.UnlockUserAsync(new ManicTimeUser("ann@example.com", password: "pw", token: "t", cookieSecret: "c", lockSecret: "guess"), default));
         await _users.UnlockUserAsync(new ManicTimeUser("ann@example.com", password: "pw", token: "t", cookieSecret: "c", lockSecret: "invite"), default);
-        Assert.Equal(HttpStatusCode.OK, await SignInAsync("ann@example.com", "pw"));
+        Assert.Equal(SignedIn, await SignInAsync("ann@example.com", "pw"));
 
         await _users.LockUserAsync(new ManicTimeUser("ann@example.com", lockSecret: "again"), default);
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync("ann@example.com", "pw"));
@@ -58,10 +55,10 @@ public class UserServiceTests : IDisposable
         Assert.Null(await users.ResetPasswordAsync(new ManicTimeUser("bob@example.com", "Bob", "new", "t", "c", passwordResetSecret: "guess"), default));
         await users.ResetPasswordAsync(new ManicTimeUser("bob@example.com", "Bob", "new", "t", "c", passwordResetSecret: "reset"), default);
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync("bob@example.com", "old"));
-        Assert.Equal(HttpStatusCode.OK, await SignInAsync("bob@example.com", "new"));
+        Assert.Equal(SignedIn, await SignInAsync("bob@example.com", "new"));
 
         await users.ResetPasswordHardAsync(new ManicTimeUser("bob@example.com", "Bob", "hard", "t", "c"), default);
-        Assert.Equal(HttpStatusCode.OK, await SignInAsync("bob@example.com", "hard"));
+        Assert.Equal(SignedIn, await SignInAsync("bob@example.com", "hard"));
     }
 
     [Fact]
@@ -70,7 +67,7 @@ public class UserServiceTests : IDisposable
         var user = await _server.CreateUserAsync("cy@example.com", "pw", administrator: true);
         await _users.ChangeUserEmailAsync(user.UserId, "cy@example.org", default);
         Assert.Equal(HttpStatusCode.Unauthorized, await SignInAsync("cy@example.com", "pw"));
-        Assert.Equal(HttpStatusCode.OK, await SignInAsync("cy@example.org", "pw"));
+        Assert.Equal(SignedIn, await SignInAsync("cy@example.org", "pw"));
 
         var pending = await _users.CreateUserAsync(new ManicTimeUser("dee@example.com", lockSecret: "invite"));
         await _users.SetMailErrorAsync(pending.UserId, "Mailbox unavailable", default);
@@ -104,7 +101,7 @@ public class UserServiceTests : IDisposable
         Assert.Empty(await new JsonStore<Leave>("Leaves").GetAllAsync());
         Assert.Null(Get<GlobalAppSettings>().GetSnapshot(new SettingsScope("User", deleted.UserId.ToString())).Get<string>("general.language"));
         Assert.Equal(new[] { kept.UserId }, (await Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true })).Select(u => u.UserId));
-        Assert.Equal(HttpStatusCode.OK, await SignInAsync("gil@example.com", "pw"));
+        Assert.Equal(SignedIn, await SignInAsync("gil@example.com", "pw"));
     }
 
     [Fact]
