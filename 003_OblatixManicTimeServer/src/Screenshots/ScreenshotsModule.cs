@@ -11,5 +11,6 @@ public class ScreenshotsModule : Module
         _ = builder.RegisterType<ScreenshotStorageService>().SingleInstance();
         _ = builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
         _ = builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
+        _ = builder.RegisterType<ScreenshotsControllerHelper>();
     }
 }
