@@ -40,7 +40,7 @@ public partial class Program
             ConfigureSetupServices(builder);
         else
         {
-            builder.Services.AddControllers(options =>
+            builder.Services.AddControllersWithViews(options =>
                 {
                     options.Filters.Add<ActionProfilerFilter>();
                     options.Filters.Add<ExceptionStatusFilter>();
