@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace ManicTimeServer.Tests.Mail;
@@ -17,9 +18,13 @@ public sealed class SmtpTestServer : IDisposable
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _process = Process.Start(new ProcessStartInfo("python3",
+        foreach (var folder in new[] { "tmp", "new", "cur" })
+            Directory.CreateDirectory(Path.Combine(_folder, folder));
+        // Debian's python3-aiosmtpd is for the system's python3, which a python3 earlier on the PATH may hide
+        var python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
+        _process = Process.Start(new ProcessStartInfo(python,
             $"-m aiosmtpd -n -l 127.0.0.1:{Port} -c aiosmtpd.handlers.Mailbox {_folder}") { RedirectStandardError = true })!;
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 100 && !_process.HasExited; i++)
         {
             try
             {
@@ -36,18 +41,17 @@ public sealed class SmtpTestServer : IDisposable
 
     public int Port { get; }
 
-    /// <summary>The messages received, their quoted-printable text decoded.</summary>
+    /// <summary>The messages received, their HTML decoded.</summary>
     public string[] Messages()
-    {
-        var folder = Path.Combine(_folder, "new");
-        return !Directory.Exists(folder)
-            ? []
-            : Directory.GetFiles(folder).Select(f => Regex.Replace(File.ReadAllText(f).Replace("=\r\n", "").Replace("=\n", ""),
-                "=([0-9A-F]{2})", m => ((char)Convert.ToByte(m.Groups[1].Value, 16)).ToString())).ToArray();
-    }
+        => Directory.GetFiles(Path.Combine(_folder, "new")).Select(f => Regex.Replace(File.ReadAllText(f),
+            @"(Content-Type: text/html(?:[^\n]*\n)+?\n)([A-Za-z0-9+/=\n]+)",
+            m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value.Replace("\n", ""))))).ToArray();
 
+    /// <summary>Stops the server; mails sent afterwards fail.</summary>
     public void Dispose()
     {
+        if (!Directory.Exists(_folder))
+            return;
         _process.Kill();
         _process.WaitForExit();
         _process.Dispose();

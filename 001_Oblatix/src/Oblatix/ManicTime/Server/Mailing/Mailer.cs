@@ -178,7 +178,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             recipients.Each(r => mail.To.Add(new MailAddress(r)));
             mail.Subject = subject;
             mail.HtmlContent = htmlContent;
-            attachments.Each(a => mail.Attachments.Add(a));
+            attachments?.Each(a => mail.Attachments.Add(a));
 
             return mail;
         }
