@@ -5,6 +5,6 @@ namespace Oblatix.ManicTime.Server.Web;
 
 public static class FileServer
 {
-    /// <summary>The server's static files (wwwroot beside its binaries).</summary>
-    public static string ContentFolder => Path.Combine(AppContext.BaseDirectory, "wwwroot");
+    /// <summary>The server's own content files beside its binaries (a copy of wwwroot/assets, see the project file).</summary>
+    public static string ContentFolder => Path.Combine(AppContext.BaseDirectory, "Content");
 }
