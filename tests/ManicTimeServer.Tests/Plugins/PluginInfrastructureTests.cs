@@ -1,6 +1,11 @@
 using System.Net;
+using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Plugins;
+using Oblatix.ManicTime.Server.Plugins.Connections;
+using Oblatix.ManicTime.Server.Plugins.TagSources;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Xunit;
 
@@ -29,6 +34,37 @@ public class PluginInfrastructureTests : IDisposable
         Assert.Equal("console.log(1);", await client.GetStringAsync("/teststatic/app.js"));
         Assert.Contains("<base href=\"/teststatic/\">", await client.GetStringAsync("/teststatic/some/route"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/otherplugin/app.js")).StatusCode);
+    }
+
+    [Fact]
+    public async Task BuiltPluginIsLoadedAtStartAndItsControllersAnswer()
+    {
+        using var server = new TestServerFactory();
+        var response = await server.CreateClient().GetAsync("/ui-api/googlecalendar/settings");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Contains(server.Services.GetRequiredService<PluginManager>().GetInstalledPlugins(), p => p.Spec.Id == "ManicTime.Server.GoogleCalendar" && p.State == PluginState.Success);
+        Assert.NotNull(server.Services.GetRequiredService<ConnectionRegistry>().Get("ManicTime.Server.GoogleCalendar"));
+        Assert.NotNull(server.Services.GetRequiredService<TimelineSourceRegistry>().GetExternalSourceActivityReader("ManicTime.Server.GoogleCalendar"));
+    }
+
+    [Fact]
+    public async Task TagSourceReaderReadsEveryRegisteredSourceAndSkipsNulls()
+    {
+        using var server = new TestServerFactory();
+        var registry = server.Services.GetRequiredService<TagSourceRegistry>();
+        registry.Register("a", new TagSource(new TagCombination(new[] { "x" }, ""), null));
+        registry.Register("b", new TagSource(new TagCombination(new[] { "y", "z" }, "n")));
+
+        var combinations = await server.Services.GetRequiredService<TagSourceReader>().GetTagCombinationsAsync(default).ToArrayAsync();
+
+        Assert.Equal(new[] { "x", "y" }, combinations.Select(c => c.Tags[0]));
+    }
+
+    private sealed class TagSource(params TagCombination[] combinations) : ITagSource
+    {
+        public IAsyncEnumerable<TagCombination> GetAsync(IGlobalAppSettingsSnapshot globalSettings, CancellationToken cancellationToken)
+            => combinations.ToAsyncEnumerable();
     }
 
     [Fact]

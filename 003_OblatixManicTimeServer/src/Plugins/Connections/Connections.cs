@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Plugins.Connections.Forms;
 
 namespace Oblatix.ManicTime.Server.Plugins.Connections;
@@ -15,12 +17,12 @@ public enum ConnectionActionType
 /// <summary>What the web client does after a plug-in's connection call: open Url, reload the connection, or show Form.</summary>
 public record ConnectionAction(string Id, string Url, ConnectionActionType Type, string Message, ConnectionForm Form);
 
-/// <summary>A plug-in's connection as the server sees it: where its pages are and how its data is removed.</summary>
+/// <summary>A plug-in's connection as the server sees it: where its endpoints are and how a user's data is removed.</summary>
 public interface IConnectionProvider
 {
     ConnectionUrls Urls { get; }
 
-    System.Threading.Tasks.Task RemoveAllDataAsync(System.Threading.CancellationToken cancellationToken);
+    Task RemoveUserDataAsync(int userId, CancellationToken cancellationToken);
 }
 
 public class ConnectionRegistry

@@ -87,6 +87,9 @@ public interface ITimelineService
 
     Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken);
 
+    /// <summary>Adds a timeline kept on the server, such as a plug-in's external one.</summary>
+    Task AddTimelineAsync(Timeline timeline, CancellationToken cancellationToken);
+
     /// <summary>Deletes the timeline with its activities and report; deletedByUserId is null when the server deletes it.</summary>
     Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId, CancellationToken cancellationToken);
 }
@@ -107,6 +110,9 @@ public class TimelineService : ITimelineService
 
     public async Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken)
         => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false)).ToArray();
+
+    public Task AddTimelineAsync(Timeline timeline, CancellationToken cancellationToken)
+        => _store.UpdateAsync(d => d.Items.Add(timeline), cancellationToken);
 
     public async Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId, CancellationToken cancellationToken)
     {
