@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Mailing;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -18,8 +19,9 @@ public partial class Program
     static partial void StartBackgroundJobs(WebApplication app)
     {
         var container = app.Services.GetAutofacRoot();
-        var stopping = app.Lifetime.ApplicationStopping;
-        app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(() => SendMailReportsAsync(container, stopping)));
+        var startupServiceController = container.Resolve<StartupServiceController>();
+        app.Lifetime.ApplicationStarted.Register(() => startupServiceController.Start(stopping => SendMailReportsAsync(container, stopping)));
+        app.Lifetime.ApplicationStopping.Register(() => startupServiceController.StopAllServicesAsync(TimeSpan.FromSeconds(10)).Wait());
     }
 
     private static async Task SendMailReportsAsync(ILifetimeScope container, CancellationToken stopping)
