@@ -89,6 +89,17 @@ public class GoogleCalendarPluginTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnotherClientIdDisconnectsTheUsers()
+    {
+        await ConfigureAndSignInAsync();
+        Assert.Contains("\"cid\"", await _client.GetStringAsync("ui-api/googlecalendar/configure"));
+
+        await _client.PostAsJsonAsync("ui-api/googlecalendar/editconfiguration", new { ClientId = "other", ClientSecret = "" });
+
+        Assert.Empty(await ReadDayAsync());
+    }
+
+    [Fact]
     public async Task SettingsChooseTheCalendarAndRemoveDeletesEverything()
     {
         await ConfigureAndSignInAsync();

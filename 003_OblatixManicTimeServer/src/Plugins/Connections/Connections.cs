@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Plugins.Connections.Forms;
@@ -10,11 +9,10 @@ namespace Oblatix.ManicTime.Server.Plugins.Connections;
 public enum ConnectionActionType
 {
     Open,
-    Reload,
-    ShowForm
+    Reload
 }
 
-/// <summary>What the web client does after a plug-in's connection call: open Url, reload the connection, or show Form.</summary>
+/// <summary>What the web client does after a plug-in's connection call: open Url or reload the connection; Form, when set, is shown.</summary>
 public record ConnectionAction(string Id, string Url, ConnectionActionType Type, string Message, ConnectionForm Form);
 
 /// <summary>A plug-in's connection as the server sees it: where its endpoints are and how a user's data is removed.</summary>
@@ -40,8 +38,6 @@ public class ConnectionRegistry
     }
 
     public IConnectionProvider Get(string pluginId) => _providers.GetValueOrDefault(pluginId);
-
-    public IReadOnlyList<string> GetPluginIds() => _providers.Keys.ToList();
 }
 
 /// <summary>The relative URLs of a plug-in's connection endpoints under ui-api/{pluginRoot}.</summary>
