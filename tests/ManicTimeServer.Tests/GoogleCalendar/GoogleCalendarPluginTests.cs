@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 using Xunit;
 
 namespace ManicTimeServer.Tests.GoogleCalendar;
@@ -62,9 +61,9 @@ public class GoogleCalendarPluginTests : IAsyncLifetime
     private async Task<string[]> ReadDayAsync()
     {
         var timeline = (await _server.Services.GetRequiredService<ITimelineService>().GetTimelinesAsync(default)).Single(t => t.Source?.Name == Source);
-        var reader = _server.Services.GetRequiredService<TimelineSourceRegistry>().GetExternalSourceActivityReader(Source);
-        var result = await reader.GetActivitiesAsync(timeline, new DateTime(2024, 3, 1), new DateTime(2024, 3, 2), TimeSpan.Zero, default);
-        return result.Activities.Values.Select(a => a.Name).ToArray();
+        var details = JObject.Parse(await _client.GetStringAsync(
+            $"ui-api/analytics/timelines/getActivities?timelineKey={timeline.TimelineKey}&date=2024-03-01&lastChange=&timezoneOffsetInSeconds=0"));
+        return details["activities"]!.Select(a => $"{a["name"]} {a["startTime"]:HH:mm}").ToArray();
     }
 
     [Fact]
@@ -73,7 +72,7 @@ public class GoogleCalendarPluginTests : IAsyncLifetime
         var callback = await ConfigureAndSignInAsync();
 
         Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
-        Assert.Equal(new[] { "Standup" }, await ReadDayAsync());
+        Assert.Equal(new[] { "Standup 10:00" }, await ReadDayAsync());
         Assert.Contains("\"value\":true", await _client.GetStringAsync("ui-api/googlecalendar/settings"));
 
         Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("ui-api/googlecalendar/disconnect")).StatusCode);
