@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,6 +18,9 @@ public class ServerTagTimelineService
     }
 
     public async Task<Timeline> GetServerTagTimelineAsync(int ownerId, CancellationToken cancellationToken)
-        => (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
-            .FirstOrDefault(t => t.OwnerId == ownerId && t.EnvironmentId == null && t.Source == null && t.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name);
+        => GetServerTagTimeline(await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false), ownerId);
+
+    /// <summary>The owner's server tag timeline among timelines already read.</summary>
+    public static Timeline GetServerTagTimeline(IEnumerable<Timeline> timelines, int ownerId)
+        => timelines.FirstOrDefault(t => t.OwnerId == ownerId && t.EnvironmentId == null && t.Source == null && t.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name);
 }

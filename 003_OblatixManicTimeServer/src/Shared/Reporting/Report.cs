@@ -114,6 +114,13 @@ public class EntityReportDatabase
     public async Task<Report> GetReportAsync(string publishKey, CancellationToken cancellationToken)
         => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(r => r.PublishKey == publishKey);
 
+    /// <summary>The reports by publish key (the first of each), for a request that reads several.</summary>
+    public async Task<Dictionary<string, Report>> GetReportsByPublishKeyAsync(CancellationToken cancellationToken)
+        => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false))
+            .Where(r => r.PublishKey != null)
+            .DistinctBy(r => r.PublishKey)
+            .ToDictionary(r => r.PublishKey);
+
     /// <summary>Gives the report a new change id, creating it if the timeline had none.</summary>
     public async Task<Report> AddChangeAsync(string publishKey, CancellationToken cancellationToken)
     {

@@ -79,6 +79,13 @@ public class TimelineEnvironmentDatabase
     public async Task<TimelineEnvironment> GetAsync(string environmentId, CancellationToken cancellationToken)
         => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false))
             .FirstOrDefault(e => e.Environment?.EnvironmentId == environmentId);
+
+    /// <summary>The environments by id (the first of each), for a request that looks up several.</summary>
+    public async Task<Dictionary<string, TimelineEnvironment>> GetByIdAsync(CancellationToken cancellationToken)
+        => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false))
+            .Where(e => e.Environment?.EnvironmentId != null)
+            .DistinctBy(e => e.Environment.EnvironmentId)
+            .ToDictionary(e => e.Environment.EnvironmentId);
 }
 
 public interface ITimelineService

@@ -50,11 +50,14 @@ public class MyTimelinesController : Controller
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTimelines);
         var users = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(u => u.UserId);
-        var result = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Select(async timeline =>
+        var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+        var reports = await _activityReportDatabase.EntityReportDatabase.GetReportsByPublishKeyAsync(cancellationToken).ConfigureAwait(false);
+        var environments = await _timelineEnvironmentDatabase.GetByIdAsync(cancellationToken).ConfigureAwait(false);
+        return timelines.Select(timeline =>
         {
-            var report = await _activityReportDatabase.EntityReportDatabase.GetReportAsync(timeline.PublishKey, cancellationToken).ConfigureAwait(false);
-            var environment = timeline.EnvironmentId == null ? null : await _timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken).ConfigureAwait(false);
-            var serverTagTimeline = await _serverTagTimelineService.GetServerTagTimelineAsync(timeline.OwnerId, cancellationToken).ConfigureAwait(false);
+            var report = timeline.PublishKey == null ? null : reports.GetValueOrDefault(timeline.PublishKey);
+            var environment = timeline.EnvironmentId == null ? null : environments.GetValueOrDefault(timeline.EnvironmentId);
+            var serverTagTimeline = ServerTagTimelineService.GetServerTagTimeline(timelines, timeline.OwnerId);
             return new TimelineViewModel
             {
                 Username = users.GetValueOrDefault(timeline.OwnerId)?.Username,
@@ -69,8 +72,7 @@ public class MyTimelinesController : Controller
                 CanMerge = timeline.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name
                            && serverTagTimeline != null && serverTagTimeline.TimelineKey != timeline.TimelineKey
             };
-        });
-        return await Task.WhenAll(result).ConfigureAwait(false);
+        }).ToArray();
     }
 
     [HttpPost]
