@@ -16,6 +16,9 @@ public class ScreenshotsDatabase
         => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false))
             .FirstOrDefault(d => d.UserId == userId && d.EnvironmentId == environmentId);
 
+    public async Task<ScreenshotDocument[]> GetAllAsync(CancellationToken cancellationToken)
+        => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false)).ToArray();
+
     /// <summary>The storage of the user's environment, made with a new storage id the first time it is asked for.</summary>
     public Task<ScreenshotDocument> GetOrCreateAsync(string userId, string environmentId, CancellationToken cancellationToken)
         => _store.UpdateAsync(doc =>

@@ -77,19 +77,17 @@ public class TimelinesViewHelper
             .Where(t => timelineTypes is not { Length: > 0 } || timelineTypes.Contains(t.Schema.Type.Name))
             .ToLookup(t => t.OwnerId);
 
-        var result = new List<UserEnvironmentsViewModel>();
-        foreach (var user in users.Where(u => includeUsersWithoutTimelines || timelines.Contains(u.UserId)))
-        {
-            result.Add(new UserEnvironmentsViewModel
+        var devices = await GetDevicesAsync(cancellationToken).ConfigureAwait(false);
+        return users
+            .Where(u => includeUsersWithoutTimelines || timelines.Contains(u.UserId))
+            .Select(user => new UserEnvironmentsViewModel
             {
                 UserId = user.UserId,
                 DisplayName = user.DisplayName,
                 Archived = user.Archived,
-                Environments = await CreateEnvironmentsAsync(user.UserId, timelines[user.UserId], cancellationToken).ConfigureAwait(false)
-            });
-        }
-
-        return result.ToArray();
+                Environments = CreateEnvironments(user.UserId, timelines[user.UserId], devices)
+            })
+            .ToArray();
     }
 
     /// <summary>Leaves out the archived users that have no activity on the day.</summary>
@@ -118,7 +116,7 @@ public class TimelinesViewHelper
         return new PersonalTimelinesResult
         {
             UserId = userId,
-            Environments = await CreateEnvironmentsAsync(ownerId, timelines, cancellationToken).ConfigureAwait(false),
+            Environments = CreateEnvironments(ownerId, timelines, await GetDevicesAsync(cancellationToken).ConfigureAwait(false)),
             ShiftDayStart = dayStartShift
         };
     }
@@ -136,28 +134,30 @@ public class TimelinesViewHelper
         }
     }
 
-    private async Task<EnvironmentDetailsViewModel[]> CreateEnvironmentsAsync(int userId, IEnumerable<Timeline> timelines, CancellationToken cancellationToken)
-    {
-        var result = new List<EnvironmentDetailsViewModel>();
-        foreach (var environmentTimelines in timelines.GroupBy(t => t.EnvironmentId))
+    /// <summary>The environments by id and the (user id, environment id) pairs that have a screenshot storage.</summary>
+    private sealed record Devices(Dictionary<string, TimelineEnvironment> Environments, HashSet<(string UserId, string EnvironmentId)> Screenshots);
+
+    /// <summary>Reads the environments and screenshot storages once for all the users of a request.</summary>
+    private async Task<Devices> GetDevicesAsync(CancellationToken cancellationToken)
+        => new(await _timelineEnvironmentDatabase.GetByIdAsync(cancellationToken).ConfigureAwait(false),
+            (await _screenshotsDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Select(d => (d.UserId, d.EnvironmentId)).ToHashSet());
+
+    private static EnvironmentDetailsViewModel[] CreateEnvironments(int userId, IEnumerable<Timeline> timelines, Devices devices)
+        => timelines.GroupBy(t => t.EnvironmentId).Select(environmentTimelines =>
         {
             var environmentId = environmentTimelines.Key;
-            var environment = environmentId == null ? null : await _timelineEnvironmentDatabase.GetAsync(environmentId, cancellationToken).ConfigureAwait(false);
-            result.Add(new EnvironmentDetailsViewModel
+            return new EnvironmentDetailsViewModel
             {
                 EnvironmentId = environmentId,
-                DeviceName = environmentTimelines.First().GetDeviceDisplayName(environment),
+                DeviceName = environmentTimelines.First().GetDeviceDisplayName(environmentId == null ? null : devices.Environments.GetValueOrDefault(environmentId)),
                 IsVisible = true,
-                HasScreenshots = environmentId != null && await _screenshotsDatabase.GetAsync(userId.ToString(), environmentId, cancellationToken).ConfigureAwait(false) != null,
+                HasScreenshots = environmentId != null && devices.Screenshots.Contains((userId.ToString(), environmentId)),
                 Timelines = environmentTimelines.Select(t => new TimelineDetailsViewModel
                 {
                     TimelineKey = t.TimelineKey,
                     TimelineTypeName = t.Schema.Type.Name,
                     TimelineTypeDisplayName = GetTimelineTypeName(t)
                 }).ToArray()
-            });
-        }
-
-        return result.ToArray();
-    }
+            };
+        }).ToArray();
 }
