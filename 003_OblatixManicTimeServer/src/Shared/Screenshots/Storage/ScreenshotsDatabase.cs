@@ -19,9 +19,10 @@ public class ScreenshotsDatabase
     public async Task<ScreenshotDocument[]> GetAllAsync(CancellationToken cancellationToken)
         => (await _store.GetAllAsync(cancellationToken).ConfigureAwait(false)).ToArray();
 
-    /// <summary>The storage of the user's environment, made with a new storage id the first time it is asked for.</summary>
-    public Task<ScreenshotDocument> GetOrCreateAsync(string userId, string environmentId, CancellationToken cancellationToken)
-        => _store.UpdateAsync(doc =>
+    /// <summary>The storage of the user's environment, made with a new storage id the first time it is asked for; the file is written only then.</summary>
+    public async Task<ScreenshotDocument> GetOrCreateAsync(string userId, string environmentId, CancellationToken cancellationToken)
+        => await GetAsync(userId, environmentId, cancellationToken).ConfigureAwait(false)
+           ?? await _store.UpdateAsync(doc =>
         {
             var document = doc.Items.FirstOrDefault(d => d.UserId == userId && d.EnvironmentId == environmentId);
             if (document == null)
@@ -36,7 +37,7 @@ public class ScreenshotsDatabase
                 doc.Items.Add(document);
             }
             return document;
-        }, cancellationToken);
+        }, cancellationToken).ConfigureAwait(false);
 
     /// <summary>Removes the user's storages and returns them.</summary>
     public Task<ScreenshotDocument[]> DeleteForUserAsync(string userId, CancellationToken cancellationToken)
