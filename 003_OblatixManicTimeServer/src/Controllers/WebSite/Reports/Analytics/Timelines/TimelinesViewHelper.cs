@@ -93,18 +93,18 @@ public class TimelinesViewHelper
     /// <summary>Leaves out the archived users that have no activity on the day.</summary>
     public async Task<UserEnvironmentsViewModel[]> FilterOutArchivedUsersWithNoDataAsync(UserEnvironmentsViewModel[] users, DateOnly date, CancellationToken cancellationToken)
     {
-        var fromTime = date.ToDateTime(TimeOnly.MinValue).Add(_globalAppSettings.GetSnapshot().GetDayStartShift());
-        var result = new List<UserEnvironmentsViewModel>();
-        foreach (var user in users)
+        var archivedTimelineKeys = users.Where(u => u.Archived).SelectMany(GetTimelineKeys).ToArray();
+        if (archivedTimelineKeys.Length == 0)
         {
-            var timelineKeys = user.Environments.SelectMany(e => e.Timelines).Select(t => t.TimelineKey).ToArray();
-            if (!user.Archived || await _activityReader.GetAsync(new GetActivitiesQuery.General(timelineKeys, fromTime, fromTime.AddDays(1)), cancellationToken).AnyAsync(cancellationToken).ConfigureAwait(false))
-            {
-                result.Add(user);
-            }
+            return users;
         }
 
-        return result.ToArray();
+        var fromTime = date.ToDateTime(TimeOnly.MinValue).Add(_globalAppSettings.GetSnapshot().GetDayStartShift());
+        var timelineKeysWithData = await _activityReader.GetAsync(new GetActivitiesQuery.General(archivedTimelineKeys, fromTime, fromTime.AddDays(1)), cancellationToken)
+            .Select(a => a.TimelineKey).ToHashSetAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+        return users.Where(u => !u.Archived || GetTimelineKeys(u).Any(timelineKeysWithData.Contains)).ToArray();
+
+        static IEnumerable<string> GetTimelineKeys(UserEnvironmentsViewModel user) => user.Environments.SelectMany(e => e.Timelines).Select(t => t.TimelineKey);
     }
 
     /// <summary>The user's devices with their timelines; the server's own (tag and external) timelines too with includeServerTimelines.</summary>
