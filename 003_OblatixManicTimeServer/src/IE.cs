@@ -1,6 +1,3 @@
-using System.IO;
-using Microsoft.AspNetCore.DataProtection;
-
 namespace Oblatix.ManicTime.Server;
 
 /// <summary>Encrypts the secrets plug-ins keep in the settings (client secrets, refresh tokens).</summary>
@@ -11,14 +8,10 @@ public interface IE
     string Decrypt(string cipherText);
 }
 
-/// <summary>ASP.NET Core data protection with its keys in the data folder.</summary>
-public class DataProtectionE : IE
+/// <summary>The cipher of the server's other stored secrets, keyed by the installation secret.</summary>
+public class CipherE : IE
 {
-    private readonly IDataProtector _protector = DataProtectionProvider
-        .Create(new DirectoryInfo(Path.Combine(ServerApp.DataFolder, "Keys")))
-        .CreateProtector("Oblatix.ManicTime.Server.Secrets");
+    public string Encrypt(string plainText) => plainText == null ? null : TripleDesCipher.Encrypt(plainText);
 
-    public string Encrypt(string plainText) => plainText == null ? null : _protector.Protect(plainText);
-
-    public string Decrypt(string cipherText) => cipherText == null ? null : _protector.Unprotect(cipherText);
+    public string Decrypt(string cipherText) => cipherText == null ? null : TripleDesCipher.Decrypt(cipherText);
 }
