@@ -31,18 +31,19 @@ public class PluginLoadService
         _serviceProvider = serviceProvider;
     }
 
-    public List<object> LoadAll()
+    public void LoadAll()
     {
-        var instances = new List<object>();
         foreach (var plugin in _pluginManager.GetInstalledPlugins().Where(p => p.State == PluginState.Success && p.Spec.Assembly != null))
         {
             try
             {
                 var assembly = LoadAssembly(plugin.RootDir, plugin.Spec.Assembly);
                 _applicationPartManager.ApplicationParts.Add(new AssemblyPart(assembly));
-                instances.AddRange(assembly.GetTypes()
-                    .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
-                    .Select(t => ActivatorUtilities.CreateInstance(_serviceProvider, t)));
+                foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                {
+                    ActivatorUtilities.CreateInstance(_serviceProvider, type);
+                }
+
                 ApplicationLog.WriteInfo($"Plug-in {plugin.Spec.Id} loaded.");
             }
             catch (Exception e)
@@ -53,7 +54,6 @@ public class PluginLoadService
         }
 
         _changeProvider.NotifyChanged();
-        return instances;
     }
 
     private static Assembly LoadAssembly(string rootDir, string fileName)
