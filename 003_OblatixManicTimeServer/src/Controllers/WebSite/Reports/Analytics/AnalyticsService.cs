@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
@@ -54,9 +55,7 @@ public class AnalyticsService
         {
             if (activity.IsActive != true)
                 continue;
-            var start = activity.StartTime.DateTime < fromTime ? fromTime : activity.StartTime.DateTime;
-            var end = activity.EndTime.DateTime > toTime ? toTime : activity.EndTime.DateTime;
-            result.Add((owners[activity.TimelineKey], start, end));
+            result.Add((owners[activity.TimelineKey], activity.StartTime.DateTime.GetMaxTime(fromTime), activity.EndTime.DateTime.GetMinTime(toTime)));
         }
 
         return result.ToArray();
