@@ -67,8 +67,8 @@ public class MailTemplateViewModelInstanceBuilder
 
         var query = await _analyticsService.CreateReportQueryAsync(_analyticsService.GetActiveTimeReportGroupTypes(), users.Select(u => u.UserId).ToArray(),
             cancellationToken).ConfigureAwait(false);
-        var activeTimes = await _analyticsService.GetActiveTimesAsync(query, from.ToDateTime(TimeOnly.MinValue), to.AddDays(1).ToDateTime(TimeOnly.MinValue),
-            cancellationToken).ConfigureAwait(false);
+        var activeTimes = (await _analyticsService.GetActiveTimesAsync(query, from.ToDateTime(TimeOnly.MinValue), to.AddDays(1).ToDateTime(TimeOnly.MinValue),
+            cancellationToken).ConfigureAwait(false)).ToLookup(a => a.OwnerId);
 
         var dateFormat = snapshot.GetDisplayDateFormat();
         var values = new ReadOnlyDictionary<string, string>(new Dictionary<string, string>
@@ -87,7 +87,7 @@ public class MailTemplateViewModelInstanceBuilder
             TeamName = team?.Name,
             Rows = users
                 .Select(u => new MailReportRow(u.DisplayName ?? u.Username,
-                    TimeSpan.FromTicks(activeTimes.Where(a => a.OwnerId == u.UserId).Sum(a => (a.End - a.Start).Ticks))))
+                    TimeSpan.FromTicks(activeTimes[u.UserId].Sum(a => (a.End - a.Start).Ticks))))
                 .OrderBy(r => r.UserDisplayName)
                 .ToArray()
         };
