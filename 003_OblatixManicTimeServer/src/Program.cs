@@ -52,7 +52,6 @@ public partial class Program
         }
 
         var app = builder.Build();
-        ServerApp.DataFolder = app.Configuration["DataFolder"] ?? "Data";
         ServerApp.Container = app.Services.GetAutofacRoot();
         ApplicationLog.LoggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
 
