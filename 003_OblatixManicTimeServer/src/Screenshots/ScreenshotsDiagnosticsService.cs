@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
 
-/// <summary>Upkeep of the screenshot storages: their recorded errors and the storages of removed users.</summary>
+/// <summary>Upkeep of the screenshot storages: the storages of removed users.</summary>
 public class ScreenshotsDiagnosticsService
 {
     private readonly ScreenshotsDatabase _screenshotsDatabase;
@@ -17,9 +17,6 @@ public class ScreenshotsDiagnosticsService
         _screenshotsDatabase = screenshotsDatabase;
         _screenshotStorageService = screenshotStorageService;
     }
-
-    public Task ClearErrorsAsync(CancellationToken cancellationToken)
-        => _screenshotsDatabase.ClearErrorsAsync(cancellationToken);
 
     /// <summary>Deletes every screenshot storage of the user, files and all.</summary>
     public async Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)

@@ -57,14 +57,4 @@ public class ScreenshotsDatabase
                 document.LastErrorTime = DateTime.UtcNow;
             }
         }, cancellationToken);
-
-    public Task ClearErrorsAsync(CancellationToken cancellationToken)
-        => _store.UpdateAsync(doc =>
-        {
-            foreach (var document in doc.Items)
-            {
-                document.LastError = null;
-                document.LastErrorTime = null;
-            }
-        }, cancellationToken);
 }
