@@ -20,19 +20,19 @@ public enum Operation
     ModifyNotAllowed
 }
 
-/// <summary>What the signed-in user may do: administrators everything, ModifyNotAllowed only in demo mode.</summary>
+/// <summary>What the signed-in user may do: administrators everything, ModifyNotAllowed only in demo mode (asked only for that operation).</summary>
 public class AuthorizationToken
 {
     private readonly bool _isAdministrator;
-    private readonly bool _demoEnabled;
+    private readonly Func<bool> _demoEnabled;
 
-    public AuthorizationToken(bool isAdministrator, bool demoEnabled)
+    public AuthorizationToken(bool isAdministrator, Func<bool> demoEnabled)
     {
         _isAdministrator = isAdministrator;
         _demoEnabled = demoEnabled;
     }
 
-    public bool IsAuthorized(Operation operation) => operation == Operation.ModifyNotAllowed ? _demoEnabled : _isAdministrator;
+    public bool IsAuthorized(Operation operation) => operation == Operation.ModifyNotAllowed ? _demoEnabled() : _isAdministrator;
 
     public void AssertAuthorized(Operation operation)
     {
@@ -69,7 +69,7 @@ public class HttpContextUserAccessor : IUserAccessor, IAuthorizationTokenAccesso
 
     public AuthorizationToken Token => new(
         _httpContextAccessor.HttpContext?.User.IsInRole(ServerRole.Administrator.Name) == true,
-        _globalAppSettings.GetSnapshot().DemoEnabled());
+        () => _globalAppSettings.GetSnapshot().DemoEnabled());
 }
 
 public class PasswordHasher
