@@ -5,6 +5,7 @@ using System.Net.Mail;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security.SecurityTypes;
@@ -24,20 +25,20 @@ internal class SecurityServiceFactory
     private readonly ServerRoleDatabase _serverRoleDatabase;
     private readonly PasswordHasher _passwordHasher;
     private readonly TokenGenerator _tokenGenerator;
-    private readonly LicenseProvider _licenseProvider;
+    private readonly UserService _userService;
 
     public SecurityServiceFactory(IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, PasswordHasher passwordHasher,
-        TokenGenerator tokenGenerator, LicenseProvider licenseProvider)
+        TokenGenerator tokenGenerator, UserService userService)
     {
         _userDatabase = userDatabase;
         _serverRoleDatabase = serverRoleDatabase;
         _passwordHasher = passwordHasher;
         _tokenGenerator = tokenGenerator;
-        _licenseProvider = licenseProvider;
+        _userService = userService;
     }
 
     public SecurityService Create(string authenticationType)
-        => new(authenticationType, _userDatabase, _serverRoleDatabase, _passwordHasher, _tokenGenerator, _licenseProvider);
+        => new(authenticationType, _userDatabase, _serverRoleDatabase, _passwordHasher, _tokenGenerator, _userService);
 }
 
 /// <summary>Adds server administrators: ManicTime users with a password, or Windows users found in Windows.</summary>
@@ -48,17 +49,17 @@ internal class SecurityService
     private readonly ServerRoleDatabase _serverRoleDatabase;
     private readonly PasswordHasher _passwordHasher;
     private readonly TokenGenerator _tokenGenerator;
-    private readonly LicenseProvider _licenseProvider;
+    private readonly UserService _userService;
 
     public SecurityService(string authenticationType, IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase,
-        PasswordHasher passwordHasher, TokenGenerator tokenGenerator, LicenseProvider licenseProvider)
+        PasswordHasher passwordHasher, TokenGenerator tokenGenerator, UserService userService)
     {
         _authenticationType = authenticationType;
         _userDatabase = userDatabase;
         _serverRoleDatabase = serverRoleDatabase;
         _passwordHasher = passwordHasher;
         _tokenGenerator = tokenGenerator;
-        _licenseProvider = licenseProvider;
+        _userService = userService;
     }
 
     /// <summary>
@@ -105,9 +106,8 @@ internal class SecurityService
         if (existing != null)
             return existing;
 
-        var activeUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
         var user = ServerUser.CreateNew(userType, username, username, displayName);
-        return activeUsers.Length >= (_licenseProvider.ResolveLicense()?.Terms.SeatLimit ?? 1) ? user.Archive() : user;
+        return await _userService.CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false) ? user : user.Archive();
     }
 
     /// <summary>The display name of the Windows user ("DOMAIN\name" or a local name); null when Windows does not know it.</summary>
