@@ -16,9 +16,6 @@ public class NotificationService
 {
     private readonly JsonStore<CreateNotification> _store = new("Notifications");
 
-    public Task AddAsync(CreateNotification notification, CancellationToken cancellationToken)
-        => _store.UpdateAsync(document => document.Items.Add(notification), cancellationToken);
-
     public Task DeleteAllForUser(int userId, CancellationToken cancellationToken)
         => _store.UpdateAsync(document => { document.Items.RemoveAll(a => a.UserId == userId); }, cancellationToken);
 }
