@@ -89,7 +89,7 @@ internal class SecurityService
                 return AddAdministratorResult.InvalidPassword;
 
             user = (await GetOrCreateAsync(UserType.ManicTime, username, username, cancellationToken).ConfigureAwait(false))
-                .Unlock(_passwordHasher.HashPassword(password), _tokenGenerator.Generate(), _tokenGenerator.Generate());
+                .Unlock(_passwordHasher.HashPassword(password), TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
         }
 
         user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
