@@ -3,6 +3,8 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests;
 using Oblatix.ManicTime.Server.Mailing;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Storage;
@@ -179,5 +181,31 @@ public sealed class MailTests : IDisposable
         Assert.Null(await factory.CreateNewLeaveMailAsync(leave, default));
         var notification = factory.CreateNewLeaveNotificationAsync(leave);
         Assert.Equal((boss.UserId, "approveLeave/3"), (notification.UserId, notification.Key));
+    }
+    [Fact]
+    public async Task LeaveNotificationsReadWholeInEnglish()
+    {
+        using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        {
+            updater.Set("general.displayDateFormat", "dd.MM.yyyy");
+            await updater.CommitAsync();
+        }
+        var factory = Get<LeaveNotificationFactory>();
+        var translation = await Get<TranslationCache>().GetTranslationAsync();
+        string Text(CreateNotification n) => translation.GetTranslatedMessageFromValues(n.MessageTranslationKey, n.Values);
+        var leave = new Leave(3, 1, 2, new DateTime(2026, 12, 21), new DateTime(2026, 12, 24), 7);
+
+        Assert.Equal("Your leave from 21.12.2026 to 24.12.2026 was denied. Reason: \"Team is short-staffed\"",
+            Text(await factory.CreateLeaveDeniedNotificationAsync(leave, "Team is short-staffed", default)));
+        Assert.Equal("Your leave from 21.12.2026 to 24.12.2026 was denied.", Text(await factory.CreateLeaveDeniedNotificationAsync(leave, null, default)));
+        var all = new[]
+        {
+            factory.CreateNewLeaveNotificationAsync(leave), factory.CreateNewLeaveDeleteRequestNotificationAsync(leave),
+            factory.CreateNewLeaveForOtherUserNotificationAsync(leave), factory.CreateUpdatedLeaveForOtherUseNotificationAsync(leave),
+            factory.CreateLeaveApprovedNotificationAsync(leave), factory.CreateLeaveDeleteApprovedNotificationAsync(leave),
+            await factory.CreateLeaveDeleteDeniedNotificationAsync(leave, "No", default),
+        };
+        Assert.All(all, n => Assert.DoesNotContain("[", Text(n)));
+        Assert.EndsWith("was denied. Reason: \"No\"", Text(all[^1]));
     }
 }
