@@ -182,14 +182,11 @@ public sealed class MailTests : IDisposable
         var notification = factory.CreateNewLeaveNotificationAsync(leave);
         Assert.Equal((boss.UserId, "approveLeave/3"), (notification.UserId, notification.Key));
     }
+
     [Fact]
     public async Task LeaveNotificationsReadWholeInEnglish()
     {
-        using (var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
-        {
-            updater.Set("general.displayDateFormat", "dd.MM.yyyy");
-            await updater.CommitAsync();
-        }
+        await SetUpMailAsync(("general.displayDateFormat", "dd.MM.yyyy"));
         var factory = Get<LeaveNotificationFactory>();
         var translation = await Get<TranslationCache>().GetTranslationAsync();
         string Text(CreateNotification n) => translation.GetTranslatedMessageFromValues(n.MessageTranslationKey, n.Values);
