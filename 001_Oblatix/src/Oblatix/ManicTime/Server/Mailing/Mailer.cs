@@ -424,7 +424,6 @@ namespace Oblatix.ManicTime.Server.Mailing
             
             var mail = CreateMail(_globalAppSettings.GetSnapshot().GetFromMailAddressFromSettings(), _globalAppSettings.GetSnapshot().GetEmailFromDisplayName(),
                 new[] { recipient }, mailTemplateViewModel.Subject, htmlContent: htmlContent, attachments: null);
-            mail.To.Add(new MailAddress(recipient));
 
             await SendActivationMailWithErrorHandlingAsync(userId, mail, cancellationToken).ConfigureAwait(false);
         }
