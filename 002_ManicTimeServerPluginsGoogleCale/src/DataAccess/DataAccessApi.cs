@@ -46,7 +46,8 @@ public class DataAccessApi
             return events;
         }
 
-        var httpClient = _httpClientFactory?.CreateHttpClient(new CreateHttpClientArgs()) ?? DefaultHttpClient;
+        using var createdHttpClient = _httpClientFactory?.CreateHttpClient(new CreateHttpClientArgs());
+        var httpClient = (HttpClient)createdHttpClient ?? DefaultHttpClient;
         string pageToken = null;
         do
         {
