@@ -54,8 +54,9 @@ public class ScreenshotsTests : IDisposable
         var url = (string)shot["screenshotFileUrl"];
         Assert.Equal(File.ReadAllBytes(file.FilePath), await _client.GetByteArrayAsync(url));
 
-        var download = await _client.GetAsync($"{Api}download?environmentId=env1&fileName=a.png&url={Uri.EscapeDataString(url)}");
+        var download = await _client.GetAsync($"{Api}download?environmentId=env1&fileName={Uri.EscapeDataString("day shot; ä.png")}&url={Uri.EscapeDataString(url)}");
         Assert.Equal("image/png", download.Content.Headers.ContentType.MediaType);
+        Assert.Equal("day shot; ä.png", Uri.UnescapeDataString(download.Content.Headers.ContentDisposition.FileNameStar));
         Assert.Equal(File.ReadAllBytes(file.FilePath), await download.Content.ReadAsByteArrayAsync());
 
         Assert.Empty((await GetListAsync($"&updatedAfterTimestamp={list["updatedAfterTimestamp"]}"))["screenshots"]);
@@ -81,7 +82,11 @@ public class ScreenshotsTests : IDisposable
     {
         var first = await SetUpAsync(Noon, Noon.AddMinutes(1), Noon.AddMinutes(2));
         var list = await GetListAsync();
-        var response = await _client.PostAsJsonAsync(Api + "deleteScreenshot", new { environmentId = "env1", image = (string)list["screenshots"][0]["screenshotFileUrl"] + "?v=1" });
+        _ = await _server.CreateUserAsync("bob", "secret");
+        var response = await _server.CreateClient("bob", "secret").PostAsJsonAsync(Api + "deleteScreenshot", new { environmentId = "env1", image = (string)list["screenshots"][0]["screenshotFileUrl"] });
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.True(File.Exists(first.FilePath));
+        response = await _client.PostAsJsonAsync(Api + "deleteScreenshot", new { environmentId = "env1", image = (string)list["screenshots"][0]["screenshotFileUrl"] + "?v=1" });
         response.EnsureSuccessStatusCode();
         Assert.False(File.Exists(first.FilePath));
 

@@ -43,6 +43,7 @@ using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Net.Http.Headers;
 using HashHelper = Oblatix.ManicTime.Shared.HashHelper;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
@@ -558,12 +559,22 @@ public class TimelinesController : Controller
 
         TimelineEnvironment environment =
             await _timelineEnvironmentDatabase.GetAsync(requestData.EnvironmentId, cancellationToken);
+        if (environment == null)
+        {
+            return new StatusCodeResult(404);
+        }
+
         if (environment.OwnerId == null)
         {
             return StatusCode(500);
         }
 
         int userId = environment.OwnerId.Value;
+        if (!await _timelineServiceHelper.HasAccessToTimelineAsync(userId, environment.Environment.DeviceName, environment.Environment.EnvironmentId,
+                userId == _userAccessor.User.UserId ? TimelineAccessType.Edit : TimelineAccessType.EditOther, cancellationToken))
+        {
+            return new StatusCodeResult(403);
+        }
 
         ScreenshotDocument? document = await _screenshotsDatabase.GetAsync(userId.ToString(), environment.Environment.EnvironmentId, cancellationToken);
         if (document == null)
@@ -603,7 +614,7 @@ public class TimelinesController : Controller
         {
             Timeline timelines = await _timelineService.GetTimelineAsync(key, cancellationToken);
 
-            GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(timelines, timelines.OwnerId == _userAccessor.User.UserId
+            GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(timelines, timelines?.OwnerId == _userAccessor.User.UserId
                     ? TimelineAccessType.Edit
                     : TimelineAccessType.EditOther, false,
                 cancellationToken);
@@ -636,13 +647,13 @@ public class TimelinesController : Controller
         Timeline timelines = await _timelineService.GetTimelineAsync(deleteTimelineActivitiesDto.TimelineKeys.Single(), cancellationToken);
 
         GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(timelines,
-            timelines.OwnerId == _userAccessor.User.UserId ? TimelineAccessType.Edit : TimelineAccessType.EditOther, false,
+            timelines?.OwnerId == _userAccessor.User.UserId ? TimelineAccessType.Edit : TimelineAccessType.EditOther, false,
             cancellationToken);
 
         if (timeline == null)
         {
             throw new OperationValidationException(
-                $"Failed to get timeline with key {deleteTimelineActivitiesDto.TimelineKeys}");
+                $"Failed to get timeline with key {string.Join(", ", deleteTimelineActivitiesDto.TimelineKeys)}");
         }
 
         Tuple<Timeline, Change[]> changes = await _activityService.DeleteActivitiesAsync(timeline.Timeline, deleteTimelineActivitiesDto.Selections
@@ -675,7 +686,9 @@ public class TimelinesController : Controller
         {
             return NotFound();
         }
-        Response.Headers.Add("Content-Disposition", "attachment; filename=" + fileName + ";");
+        var contentDisposition = new ContentDispositionHeaderValue("attachment");
+        contentDisposition.SetHttpFileName(fileName);
+        Response.Headers.Add("Content-Disposition", contentDisposition.ToString());
         return File(
             result.ImageStream.ToArray(),
             "image/" + result.Extension);
