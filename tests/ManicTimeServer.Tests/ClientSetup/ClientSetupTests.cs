@@ -59,6 +59,8 @@ public class ClientSetupTests : IDisposable
         Assert.Equal($"{(int)ClientValidStatus.Invalid}", await admin.GetStringAsync("ui-api/setup/checkUser?clientUsername=nobody"));
         Assert.Equal($"{(int)ClientValidStatus.Success}", await admin.GetStringAsync("ui-api/setup/checkUser?clientUsername=admin"));
         Assert.Equal("false", await admin.GetStringAsync("ui-api/setup-obsolete/checkUser?clientUsername=domain%5Cuser&clientPassword=x&updateClientPassword=true"));
+        _ = await _server.CreateUserAsync("tracker", "tracker-pw");
+        Assert.Equal(HttpStatusCode.Forbidden, (await _server.CreateClient("tracker", "tracker-pw").GetAsync("ui-api/setup/checkUser?clientUsername=admin")).StatusCode);
     }
 
     private static FormUrlEncodedContent ObsoleteForm(string password, bool updatePassword) => Form(

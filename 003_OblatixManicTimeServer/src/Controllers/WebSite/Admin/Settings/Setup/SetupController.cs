@@ -66,6 +66,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
             bool updateClientPassword,
             CancellationToken cancellationToken
         ) {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
                 return ClientValidStatus.Success;
 
@@ -75,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
 
                 var appSettings = _globalAppSettings.GetSnapshot();
                 if (appSettings.AuthenticationType() == "ManicTime") {
-                    var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.ToLower()), cancellationToken);
+                    var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.Trim().ToLower()), cancellationToken);
                     if (users.Length == 0)
                         return ClientValidStatus.Invalid;
 
@@ -129,7 +131,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
                         server.Username = model.ClientUsername.Trim();
 
                         var users = await _userDatabase.GetAsync(
-                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower()), 
+                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", username.ToLower()), 
                             CancellationToken.None
                         );
                         var user = users.SingleOrDefault(a => a.LockSecret == null);

@@ -64,6 +64,8 @@ public class SetupObsoleteController : Controller
     [HttpGet("checkUser")]
     public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
             return true;
 
@@ -78,7 +80,7 @@ public class SetupObsoleteController : Controller
                 return false;
             }
 
-            if (updateClientPassword)
+            if (!updateClientPassword)
             {
                 //Original client password is masked on JS side, so set it to null or get it from server settings
                 var snapshot = _globalAppSettings.GetSnapshot();
