@@ -15,7 +15,7 @@ public class IndexFileInfo : IFileInfo
     {
         _pathBase = pathBase;
         OriginalFileInfo = originalFileInfo;
-        Length = originalFileInfo.Length + pathBase.Length - 1;
+        Length = Encoding.UTF8.GetByteCount(UpdatePathBase(ReadOriginalFileContent()));
         LastModified = DateTimeOffset.Now;
     }
 
@@ -41,7 +41,13 @@ public class IndexFileInfo : IFileInfo
 
     private string UpdatePathBase(string fileContent)
     {
-        int hrefBaseIndex = fileContent.IndexOf(BaseHrefAttr, StringComparison.Ordinal) + BaseHrefAttr.Length;
+        int hrefBaseIndex = fileContent.IndexOf(BaseHrefAttr, StringComparison.Ordinal);
+        if (hrefBaseIndex < 0)
+        {
+            return fileContent;
+        }
+
+        hrefBaseIndex += BaseHrefAttr.Length;
         return fileContent.Remove(hrefBaseIndex, 1).Insert(hrefBaseIndex, _pathBase);
     }
 }

@@ -19,7 +19,7 @@ public class PluginInfrastructureTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(_pluginFolder, "wwwroot"));
         File.WriteAllText(Path.Combine(_pluginFolder, PluginManager.SpecFileName), "{ \"Id\": \"teststatic\" }");
-        File.WriteAllText(Path.Combine(_pluginFolder, "wwwroot", "index.html"), "<html><head><base href=\"/\"></head></html>");
+        File.WriteAllText(Path.Combine(_pluginFolder, "wwwroot", "index.html"), "<html><head><base href=\"/\"></head></html>", System.Text.Encoding.UTF8);
         File.WriteAllText(Path.Combine(_pluginFolder, "wwwroot", "app.js"), "console.log(1);");
     }
 
@@ -32,7 +32,9 @@ public class PluginInfrastructureTests : IDisposable
         var client = server.CreateClient();
 
         Assert.Equal("console.log(1);", await client.GetStringAsync("/teststatic/app.js"));
-        Assert.Contains("<base href=\"/teststatic/\">", await client.GetStringAsync("/teststatic/some/route"));
+        var index = await client.GetAsync("/teststatic/some/route");
+        Assert.Contains("<base href=\"/teststatic/\">", await index.Content.ReadAsStringAsync());
+        Assert.Equal((await index.Content.ReadAsByteArrayAsync()).Length, index.Content.Headers.ContentLength);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/otherplugin/app.js")).StatusCode);
     }
 
