@@ -56,6 +56,7 @@ public class Exit : ComponentBase
     {
         if (_initFinished)
         {
+            _initFinished = false;
             Oblatix.ManicTime.Shared.TaskExtensions.Forget(Task.Run(async () =>
             {
                 try

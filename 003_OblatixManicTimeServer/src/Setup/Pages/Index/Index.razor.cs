@@ -14,7 +14,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.Index;
 
 [Authorize(Roles = "Admin")]
 [Route("/")]
-public class Index : ComponentBase
+public class Index : ComponentBase, IDisposable
 {
     private const string CssScope = "b-rwerh8bh50";
 
@@ -31,6 +31,7 @@ public class Index : ComponentBase
     public Translation? Translation = null;
     public bool IsLoading = false;
     public string? LoadingText = null;
+    private IDisposable? _loadingTextSubscription;
 
     protected override async Task OnInitializedAsync()
     {
@@ -44,7 +45,7 @@ public class Index : ComponentBase
 
         try
         {
-            LogObservable.Subscribe(OnLoadingContextChanged);
+            _loadingTextSubscription = LogObservable.Subscribe(OnLoadingContextChanged);
 
             Translation = await TranslationService.GetTranslationWithoutInvoice("en");
 
@@ -60,6 +61,7 @@ public class Index : ComponentBase
         catch (Exception ex)
         {
             Logger.LogError(ex, ex.Message);
+            NavigationManager.NavigateTo(Urls.Error(ErrorMessageHelper.GetMessage(ex, Translation), Urls.Index()));
         }
         finally
         {
@@ -101,6 +103,8 @@ public class Index : ComponentBase
         LoadingText = loadingContextChanged.LoadingText;
         InvokeAsync(StateHasChanged);
     }
+
+    public void Dispose() => _loadingTextSubscription?.Dispose();
 
     public async Task OnExit()
     {

@@ -10,12 +10,13 @@ using Oblatix.ManicTime.Server.TranslationServices;
 
 namespace Oblatix.ManicTime.Server.Setup.Pages.Layouts
 {
-    public class SettingsLayout : ComponentBase
+    public class SettingsLayout : ComponentBase, IDisposable
     {
         private const string ScopeAttribute = "b-whmdahiuq6";
 
         private CancellationTokenSource? _cancellationTokenSource;
         private bool _isLoading;
+        private IDisposable? _loadingTextSubscription;
         public Translation? Translation;
         public string? LoadingText;
 
@@ -106,7 +107,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.Layouts
 
         protected override async Task OnInitializedAsync()
         {
-            LogObservable.Subscribe(OnLoadingContextChanged);
+            _loadingTextSubscription = LogObservable.Subscribe(OnLoadingContextChanged);
             Translation = await TranslationService.GetTranslationWithoutInvoice("en", CancellationToken.None);
             await base.OnInitializedAsync();
         }
@@ -131,6 +132,8 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.Layouts
             LoadingText = loadingContextChanged.LoadingText;
             InvokeAsync(StateHasChanged);
         }
+
+        public void Dispose() => _loadingTextSubscription?.Dispose();
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {

@@ -76,7 +76,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
 
         private async Task SetExistingAdministrators()
         {
-            Administrators = await SetupAdministrationService.GetAdministratorsAsync(CancellationTokenSource.Token).ConfigureAwait(false);
+            Administrators = await SetupAdministrationService.GetAdministratorsAsync(CancellationTokenSource.Token);
         } 
 
         private async Task AddAdmin()
@@ -90,7 +90,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
             {
                 if (!IsFormValid()) return;
 
-                await AddDbAdmin();
+                await AddDbAdmin(Username ?? Email);
             }
             catch (Exception e)
             {
@@ -113,7 +113,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
             
             try
             {
-                await AddDbAdmin();
+                await AddDbAdmin(null);
             }
             catch (Exception e)
             {
@@ -128,7 +128,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
             }
         }
 
-        private async Task AddDbAdmin()
+        private async Task AddDbAdmin(string username)
         {
             if (await IsUserCountOverLicenseLimitAsync())
             {
@@ -140,7 +140,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
             if (CancellationTokenSource.IsCancellationRequested) CancellationTokenSource = new CancellationTokenSource();
 
             var addAdministratorResult = await SetupDatabaseServiceProvider.GetRequiredService<SecurityServiceFactory>()
-                .Create(SettingsFileUpdater.GetSnapshot().GetAuthentitcationType()).AddAdministratorAsync(Username ?? Email, Password, CancellationTokenSource.Token).ConfigureAwait(false);
+                .Create(SettingsFileUpdater.GetSnapshot().GetAuthentitcationType()).AddAdministratorAsync(username, Password, CancellationTokenSource.Token);
                 
             switch (addAdministratorResult)
             {
@@ -150,6 +150,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
                     Password = null;
                     ConfirmPassword = null;
                     WasFormValidated = false;
+                    ErrorMessage = null;
                     await SetExistingAdministrators();
                     break;
                 case AddAdministratorResult.NotFound:

@@ -26,7 +26,7 @@ public class SetupAdministrationService
     public async Task<string[]> GetAdministratorsAsync(CancellationToken cancellationToken)
     {
         var users = await _setupDatabaseServiceProvider.GetRequiredService<ServerRoleDatabase>()
-            .GetServerRoleMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), CancellationToken.None)
+            .GetServerRoleMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), cancellationToken)
             .ConfigureAwait(false);
         
         var admins = await _setupDatabaseServiceProvider.GetRequiredService<IUserDatabase>()
