@@ -46,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
            
             var existingUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), 
-                    CancellationToken.None).ConfigureAwait(false)).SingleOrDefault();
+                    cancellationToken).ConfigureAwait(false)).SingleOrDefault();
             
             if (existingUser?.LockSecret == null || TripleDesCipher.Decrypt(existingUser.LockSecret) != u.LockSecret)
             {

@@ -36,7 +36,7 @@ public class MyTimelinesControllerService
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTimelines);
 
-        var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey, CancellationToken.None).ConfigureAwait(false);
+        var sourceTimeline = await _timelineService.GetTimelineAsync(sourceTimelineKey, cancellationToken).ConfigureAwait(false);
         if (sourceTimeline == null)
         {
             throw new NotFoundException($"Timeline {sourceTimelineKey} not found!");
