@@ -10,12 +10,14 @@ public class IndexFileInfo : IFileInfo
     private const string BaseHrefAttr = "<base href=\"";
 
     private readonly string _pathBase;
+    private readonly byte[] _content;
 
     public IndexFileInfo(IFileInfo originalFileInfo, string pathBase)
     {
         _pathBase = pathBase;
         OriginalFileInfo = originalFileInfo;
-        Length = Encoding.UTF8.GetByteCount(UpdatePathBase(ReadOriginalFileContent()));
+        _content = Encoding.UTF8.GetBytes(UpdatePathBase(ReadOriginalFileContent()));
+        Length = _content.Length;
         LastModified = DateTimeOffset.Now;
     }
 
@@ -29,7 +31,7 @@ public class IndexFileInfo : IFileInfo
 
     public Stream CreateReadStream()
     {
-        return new MemoryStream(Encoding.UTF8.GetBytes(UpdatePathBase(ReadOriginalFileContent())));
+        return new MemoryStream(_content, false);
     }
 
     private string ReadOriginalFileContent()
