@@ -47,7 +47,7 @@ public class DataAccessApi
         }
 
         using var createdHttpClient = _httpClientFactory?.CreateHttpClient(new CreateHttpClientArgs());
-        var httpClient = (HttpClient)createdHttpClient ?? DefaultHttpClient;
+        var httpClient = createdHttpClient ?? DefaultHttpClient;
         string pageToken = null;
         do
         {
