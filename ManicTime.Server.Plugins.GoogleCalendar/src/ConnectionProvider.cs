@@ -13,7 +13,7 @@ public class ConnectionProvider : IConnectionProvider
     private readonly Lazy<GarbageCollector> _garbageCollector;
     private readonly Lazy<ConnectionUrls> _connectionUrls;
 
-    public ConnectionProvider(Lazy<GarbageCollector> garbageCollector, Lazy<ConnectionUrls> connectionUrls, Lazy<IE> ie)
+    public ConnectionProvider(Lazy<GarbageCollector> garbageCollector, Lazy<ConnectionUrls> connectionUrls, Lazy<ISecretCipher> secretCipher)
     {
         _garbageCollector = garbageCollector;
         _connectionUrls = connectionUrls;

@@ -67,8 +67,8 @@ public class GoogleCalendarServiceProvider
         {
             var authenticationService = GetAuthenticationService();
             var globalAppSettings = serviceProvider.GetRequiredService<GlobalAppSettings>();
-            var ie = serviceProvider.GetRequiredService<IE>();
-            return new ServerAuthenticationService(authenticationService, globalAppSettings, ie);
+            var secretCipher = serviceProvider.GetRequiredService<ISecretCipher>();
+            return new ServerAuthenticationService(authenticationService, globalAppSettings, secretCipher);
         });
         _serverAuthenticationSessionService = new Lazy<ServerAuthenticationSessionService>(() =>
         {
@@ -96,12 +96,12 @@ public class GoogleCalendarServiceProvider
             var userDatabase = serviceProvider.GetRequiredService<IUserDatabase>();
             var translationCache = serviceProvider.GetService<TranslationCache>();
             var connectionUrls = GetConnectionUrls();
-            var ie = serviceProvider.GetRequiredService<IE>();
+            var secretCipher = serviceProvider.GetRequiredService<ISecretCipher>();
             var webHostConfiguration = serviceProvider.GetRequiredService<WebHostConfiguration>();
             var authenticationSessionService = GetAuthenticationSessionService();
             var httpContextAccessor = serviceProvider.GetRequiredService<IHttpContextAccessor>();
             var dataAccessApi = GetDataAccessApi();
-            var settingsService = new SettingsService(dataAccessApi, globalAppSettings, timelineService, userDatabase, translationCache, connectionUrls, ie, webHostConfiguration, authenticationSessionService, httpContextAccessor);
+            var settingsService = new SettingsService(dataAccessApi, globalAppSettings, timelineService, userDatabase, translationCache, connectionUrls, secretCipher, webHostConfiguration, authenticationSessionService, httpContextAccessor);
             return settingsService;
         });
         _garbageCollector = new Lazy<GarbageCollector>(() =>
@@ -111,7 +111,7 @@ public class GoogleCalendarServiceProvider
         });
         _connectionProvider = new Lazy<ConnectionProvider>(() =>
         {
-            return new ConnectionProvider(_garbageCollector, _connectionUrls, serviceProvider.GetRequiredService<Lazy<IE>>());
+            return new ConnectionProvider(_garbageCollector, _connectionUrls, serviceProvider.GetRequiredService<Lazy<ISecretCipher>>());
         });
         _activityReader = new Lazy<ActivityReader>(() =>
         {

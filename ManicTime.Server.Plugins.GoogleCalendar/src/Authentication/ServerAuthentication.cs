@@ -19,27 +19,27 @@ public class ServerAuthenticationService
 {
     private readonly AuthenticationService _authenticationService;
     private readonly GlobalAppSettings _globalAppSettings;
-    private readonly IE _ie;
+    private readonly ISecretCipher _secretCipher;
 
-    public ServerAuthenticationService(AuthenticationService authenticationService, GlobalAppSettings globalAppSettings, IE ie)
+    public ServerAuthenticationService(AuthenticationService authenticationService, GlobalAppSettings globalAppSettings, ISecretCipher secretCipher)
     {
         _authenticationService = authenticationService;
         _globalAppSettings = globalAppSettings;
-        _ie = ie;
+        _secretCipher = secretCipher;
     }
 
     /// <summary>Null when the server has no client or the user is not connected.</summary>
     public async Task<UserAccess> GetUserAccessAsync(int userId, CancellationToken cancellationToken)
     {
         var settings = _globalAppSettings.GetSnapshot();
-        var configuration = settings.GetConfiguration(_ie);
+        var configuration = settings.GetConfiguration(_secretCipher);
         var refreshToken = _globalAppSettings.GetSnapshot(GoogleCalendarSettings.UserScope(userId)).Get<string>(GoogleCalendarSettings.RefreshTokenKey);
         if (configuration == null || refreshToken == null)
         {
             return null;
         }
 
-        var accessToken = await _authenticationService.GetAccessTokenAsync(userId, settings.GetTokenBaseUrl(), configuration, _ie.Decrypt(refreshToken), cancellationToken).ConfigureAwait(false);
+        var accessToken = await _authenticationService.GetAccessTokenAsync(userId, settings.GetTokenBaseUrl(), configuration, _secretCipher.Decrypt(refreshToken), cancellationToken).ConfigureAwait(false);
         return new UserAccess(accessToken, settings.GetApiBaseUrl());
     }
 }

@@ -30,9 +30,9 @@ public static class GoogleCalendarSettings
         => userSnapshot.Get<string>(CalendarIdKey) ?? "primary";
 
     /// <summary>The server's OAuth client, null until it is configured.</summary>
-    public static Configuration GetConfiguration(this IGlobalAppSettingsSnapshot snapshot, IE ie)
+    public static Configuration GetConfiguration(this IGlobalAppSettingsSnapshot snapshot, ISecretCipher secretCipher)
     {
         var clientId = snapshot.Get<string>(ClientIdKey);
-        return clientId == null ? null : new Configuration(clientId, ie.Decrypt(snapshot.Get<string>(ClientSecretKey)));
+        return clientId == null ? null : new Configuration(clientId, secretCipher.Decrypt(snapshot.Get<string>(ClientSecretKey)));
     }
 }

@@ -30,13 +30,13 @@ public class SettingsService
     private readonly IUserDatabase _userDatabase;
     private readonly TranslationCache _translationCache;
     private readonly ConnectionUrls _connectionUrls;
-    private readonly IE _ie;
+    private readonly ISecretCipher _secretCipher;
     private readonly WebHostConfiguration _webHostConfiguration;
     private readonly AuthenticationSessionService _authenticationSessionService;
     private readonly IHttpContextAccessor _httpContextAccessor;
 
     public SettingsService(DataAccessApi dataAccessApi, GlobalAppSettings globalAppSettings, ITimelineService timelineService,
-        IUserDatabase userDatabase, TranslationCache translationCache, ConnectionUrls connectionUrls, IE ie,
+        IUserDatabase userDatabase, TranslationCache translationCache, ConnectionUrls connectionUrls, ISecretCipher secretCipher,
         WebHostConfiguration webHostConfiguration, AuthenticationSessionService authenticationSessionService, IHttpContextAccessor httpContextAccessor)
     {
         _globalAppSettings = globalAppSettings;
@@ -44,7 +44,7 @@ public class SettingsService
         _userDatabase = userDatabase;
         _translationCache = translationCache;
         _connectionUrls = connectionUrls;
-        _ie = ie;
+        _secretCipher = secretCipher;
         _webHostConfiguration = webHostConfiguration;
         _authenticationSessionService = authenticationSessionService;
         _httpContextAccessor = httpContextAccessor;
@@ -58,7 +58,7 @@ public class SettingsService
 
     public ConnectionAction GetOAuthUriAction()
     {
-        var configuration = _globalAppSettings.GetSnapshot().GetConfiguration(_ie)
+        var configuration = _globalAppSettings.GetSnapshot().GetConfiguration(_secretCipher)
                             ?? throw new OperationValidationException("Google Calendar is not configured.");
         var redirectUri = Context.Request.GetAbsoluteUrl(_connectionUrls.RedirectUriEndpoint());
         var url = _authenticationSessionService.StartSession(new AuthenticationSession(configuration with { RedirectUri = redirectUri }, false));
@@ -118,7 +118,7 @@ public class SettingsService
         updater.Set(GoogleCalendarSettings.ClientIdKey, configuration.ClientId.Trim());
         if (!string.IsNullOrEmpty(configuration.ClientSecret))
         {
-            updater.Set(GoogleCalendarSettings.ClientSecretKey, _ie.Encrypt(configuration.ClientSecret.Trim()));
+            updater.Set(GoogleCalendarSettings.ClientSecretKey, _secretCipher.Encrypt(configuration.ClientSecret.Trim()));
         }
 
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -163,7 +163,7 @@ public class SettingsService
         if (refreshToken != null)
         {
             using var updater = await _globalAppSettings.GetUpdaterAsync(new[] { GoogleCalendarSettings.UserScope(user.UserId) }, cancellationToken).ConfigureAwait(false);
-            updater.Set(GoogleCalendarSettings.RefreshTokenKey, _ie.Encrypt(refreshToken));
+            updater.Set(GoogleCalendarSettings.RefreshTokenKey, _secretCipher.Encrypt(refreshToken));
             await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
 

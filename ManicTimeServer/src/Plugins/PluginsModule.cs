@@ -21,6 +21,6 @@ public class PluginsModule : Module
         _ = builder.RegisterType<TagSourceReader>().SingleInstance();
         _ = builder.RegisterType<PluginSchedulerRegistry>().SingleInstance();
         _ = builder.RegisterType<TimelineSourceRegistry>().SingleInstance();
-        _ = builder.RegisterType<CipherE>().As<IE>().SingleInstance();
+        _ = builder.RegisterType<SecretCipher>().As<ISecretCipher>().SingleInstance();
     }
 }

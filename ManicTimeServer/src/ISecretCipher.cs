@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Server;
 
 /// <summary>Encrypts the secrets plug-ins keep in the settings (client secrets, refresh tokens).</summary>
-public interface IE
+public interface ISecretCipher
 {
     string Encrypt(string plainText);
 
@@ -9,7 +9,7 @@ public interface IE
 }
 
 /// <summary>The cipher of the server's other stored secrets, keyed by the installation secret.</summary>
-public class CipherE : IE
+public class SecretCipher : ISecretCipher
 {
     public string Encrypt(string plainText) => plainText == null ? null : TripleDesCipher.Encrypt(plainText);
 
