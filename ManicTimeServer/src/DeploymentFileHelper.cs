@@ -14,7 +14,7 @@ public static partial class DeploymentFileHelper
     private static readonly string[] PasswordPaths = { "server.password", "database.password" };
 
     /// <summary>Makes sure the file, when there is one, holds no encrypted password: masked for display, decrypted otherwise.</summary>
-    public static void AssertNotNull(DeploymentFileDto file, bool forDisplay = false)
+    public static void PreparePasswordsIfAny(DeploymentFileDto file, bool forDisplay = false)
     {
         if (file == null)
             return;
@@ -24,7 +24,7 @@ public static partial class DeploymentFileHelper
         file.PasswordsEncrypted = false;
     }
 
-    public static void AssertNotNull(JsonDeploymentFile file, bool forDisplay)
+    public static void PreparePasswordsIfAny(JsonDeploymentFile file, bool forDisplay)
     {
         if (file != null)
             PreparePasswords(file, forDisplay);

@@ -22,27 +22,25 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        Tuple<string, string, string, string> tuple = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        Tuple<string, string, string, string> tuple2 = tuple;
-        if (tuple2 == null)
+        Tuple<string, string, string, string> tuple = await GetTimelineDescriptionAsync(timelineKey, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        if (tuple == null)
         {
             return $"Error on timeline {timelineKey}. {ex}";
         }
-        return $"Error on timeline {tuple2.Item1}, {tuple2.Item2}, {tuple2.Item3}, {tuple2.Item4}. {ex}";
+        return $"Error on timeline {tuple.Item1}, {tuple.Item2}, {tuple.Item3}, {tuple.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>?> GetTimelineDescriptionAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {
             Timeline timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            Timeline timeline2 = timeline;
-            if (timeline2 == null)
+            if (timeline == null)
             {
                 return null;
             }
-            ServerUser serverUser = (await _userDatabase.GetUsersAsync(cancellationToken, timeline2.OwnerId).ConfigureAwait(continueOnCapturedContext: false)).SingleOrDefault();
-            return Tuple.Create(timelineKey, (serverUser == null) ? "" : serverUser.DisplayName, timeline2.GetDeviceDisplayName(), timeline2.Schema.Type.Name);
+            ServerUser serverUser = (await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(continueOnCapturedContext: false)).SingleOrDefault();
+            return Tuple.Create(timelineKey, (serverUser == null) ? "" : serverUser.DisplayName, timeline.GetDeviceDisplayName(), timeline.Schema.Type.Name);
         }
         catch (Exception exception)
         {

@@ -44,7 +44,7 @@ public partial class UserService : IUserService
         if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Username) || !manicTimeUser.ValidateEmail())
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
 
-        var encryptedPassword = TripleDesCipher.Encrypt(manicTimeUser.LockSecret);
+        var encryptedLockSecret = TripleDesCipher.Encrypt(manicTimeUser.LockSecret);
 
         var isBelowLimit = await CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false);
 
@@ -56,18 +56,16 @@ public partial class UserService : IUserService
             null,
             null,
             null,
-            encryptedPassword,
+            encryptedLockSecret,
             UserRole.User, 
             null);
 
         if (!isBelowLimit)
             serverUser = serverUser.Archive();
 
-        var saved = await _userDatabase
+        return await _userDatabase
             .SaveAsync(serverUser, cancellationToken)
             .ConfigureAwait(false);
-
-        return saved;
     }
 
     public async Task<ServerUser> DeactivateExistingUserAsync(ServerUser serverUser, CancellationToken cancellationToken)
@@ -81,11 +79,9 @@ public partial class UserService : IUserService
             return null!;
 
         var deactivated = existingServerUser.Deactivate();
-        var saved = await _userDatabase
+        return await _userDatabase
             .SaveAsync(deactivated, cancellationToken)
             .ConfigureAwait(false);
-
-        return saved;
     }
 
     public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
@@ -96,14 +92,14 @@ public partial class UserService : IUserService
             .GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
             .ConfigureAwait(false);
 
-        var u = users.SingleOrDefault();
-        if (u == null)
+        var user = users.SingleOrDefault();
+        if (user == null)
             throw new NotFoundException($"User with id {userId} could not be found.");
 
-        if (u.UserType != "ManicTime")
+        if (user.UserType != "ManicTime")
             throw new UserNotFoundException();
 
-        await _userDatabase.SaveAsync(u.Update(email, u.Name, email).ResetPasswordHard(u.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate())), CancellationToken.None);
-        _logger.LogInformation("User updated: {UserId},{UserKey},{Username}", u.UserId, u.UserKey, u.Username);
+        await _userDatabase.SaveAsync(user.Update(email, user.Name, email).ResetPasswordHard(user.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate())), CancellationToken.None);
+        _logger.LogInformation("User updated: {UserId},{UserKey},{Username}", user.UserId, user.UserKey, user.Username);
     }
 }

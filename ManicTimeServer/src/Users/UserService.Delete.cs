@@ -76,9 +76,7 @@ namespace Oblatix.ManicTime.Server.Users
 				return null;
 
 			var forgetPasswordUser = user.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
-			var result = await _userDatabase.SaveAsync(forgetPasswordUser, cancellationToken).ConfigureAwait(false);
-
-			return result;
+			return await _userDatabase.SaveAsync(forgetPasswordUser, cancellationToken).ConfigureAwait(false);
 		}
 	}
 }

@@ -14,8 +14,8 @@ public partial class UserService : IUserService
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
         var userCountOk = await CanAddNewUsersAsync(cancellationToken).ConfigureAwait(false);
-        var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, userCountOk));
-        return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.GetAllowedOperations(a));
+        var allowedOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, userCountOk));
+        return users.ToDictionary(a => a.UserId, a => allowedOperationsBuilder.GetAllowedOperations(a));
     }
 
     public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken = default)

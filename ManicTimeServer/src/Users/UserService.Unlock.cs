@@ -38,24 +38,24 @@ namespace Oblatix.ManicTime.Server.Users
         {
             using var _ = Profiler.Task("UserService.UnlockUserAsync");
 
-            var u = (ManicTimeUser)user;
-            if (string.IsNullOrEmpty(u.LockSecret) || string.IsNullOrEmpty(u.Password) || 
-                string.IsNullOrEmpty(u.Token) || string.IsNullOrEmpty(u.CookieSecret))
+            var manicTimeUser = (ManicTimeUser)user;
+            if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Password) || 
+                string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
             {
                 throw new ArgumentException("UnlockUser arguments are missing.");
             }
            
-            var existingUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), 
+            var existingUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), 
                     cancellationToken).ConfigureAwait(false)).SingleOrDefault();
             
-            if (existingUser?.LockSecret == null || TripleDesCipher.Decrypt(existingUser.LockSecret) != u.LockSecret)
+            if (existingUser?.LockSecret == null || TripleDesCipher.Decrypt(existingUser.LockSecret) != manicTimeUser.LockSecret)
             {
                 return null;
             }
 
-            var hashedPassword = _passwordHasher.HashPassword(u.Password);
-            var token = TripleDesCipher.Encrypt(u.Token);
-            var cookieSecret = TripleDesCipher.Encrypt(u.CookieSecret);
+            var hashedPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
+            var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
+            var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
 
             var unlockedUser = existingUser.Unlock(hashedPassword, token, cookieSecret);
             return await _userDatabase.SaveAsync(unlockedUser, cancellationToken).ConfigureAwait(false);

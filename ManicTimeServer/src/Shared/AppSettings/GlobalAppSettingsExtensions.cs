@@ -8,7 +8,7 @@ public static partial class GlobalAppSettingsExtensions
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot)
         => snapshot.Get<string>("web.authentication.type") ?? (OperatingSystem.IsWindows() ? "Windows" : "ManicTime");
 
-    public static string GetAuthentitcationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.AuthenticationType();
+    public static string GetAuthenticationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.AuthenticationType();
 
     public static bool DemoEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("demo.enabled");
 

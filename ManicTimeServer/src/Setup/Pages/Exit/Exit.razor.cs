@@ -71,9 +71,9 @@ public class Exit : ComponentBase
                     {
                         await StartupServiceController.StopAllServicesAsync(TimeSpan.FromMinutes(1));
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        Logger.LogError(ex2, "Error stopping all services");
+                        Logger.LogError(ex, "Error stopping all services");
                     }
 
                     ApplicationLifetime.ApplicationStopped.Register(() =>

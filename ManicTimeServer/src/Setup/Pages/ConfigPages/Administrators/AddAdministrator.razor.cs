@@ -140,7 +140,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators
             if (CancellationTokenSource.IsCancellationRequested) CancellationTokenSource = new CancellationTokenSource();
 
             var addAdministratorResult = await SetupDatabaseServiceProvider.GetRequiredService<SecurityServiceFactory>()
-                .Create(SettingsFileUpdater.GetSnapshot().GetAuthentitcationType()).AddAdministratorAsync(username, Password, CancellationTokenSource.Token);
+                .Create(SettingsFileUpdater.GetSnapshot().GetAuthenticationType()).AddAdministratorAsync(username, Password, CancellationTokenSource.Token);
                 
             switch (addAdministratorResult)
             {

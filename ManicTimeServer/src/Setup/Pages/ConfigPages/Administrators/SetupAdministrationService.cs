@@ -25,12 +25,12 @@ public class SetupAdministrationService
     
     public async Task<string[]> GetAdministratorsAsync(CancellationToken cancellationToken)
     {
-        var users = await _setupDatabaseServiceProvider.GetRequiredService<ServerRoleDatabase>()
+        var administratorIds = await _setupDatabaseServiceProvider.GetRequiredService<ServerRoleDatabase>()
             .GetServerRoleMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), cancellationToken)
             .ConfigureAwait(false);
         
         var admins = await _setupDatabaseServiceProvider.GetRequiredService<IUserDatabase>()
-            .GetAsync(UserDatabaseQuery.All.WithUserIds(users), cancellationToken).ConfigureAwait(false);
+            .GetAsync(UserDatabaseQuery.All.WithUserIds(administratorIds), cancellationToken).ConfigureAwait(false);
 
         var usernames = admins.Where((a)
             => _settingsFileUpdater.GetSnapshot().Get<string>("web.authentication.type") is { } authenticationType and not "Windows" 

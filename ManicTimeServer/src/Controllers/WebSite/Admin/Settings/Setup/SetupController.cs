@@ -55,7 +55,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 
             var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent();
-            DeploymentFileHelper.AssertNotNull(deploymentContent, true);
+            DeploymentFileHelper.PreparePasswordsIfAny(deploymentContent, true);
             return deploymentContent;
         }
 
@@ -94,7 +94,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
 
                 if (!updateClientPassword) {
                     var deploymentFile = appSettings.GetDeploymentFile();
-                    DeploymentFileHelper.AssertNotNull(deploymentFile, false);
+                    DeploymentFileHelper.PreparePasswordsIfAny(deploymentFile, false);
 
                     clientPassword = deploymentFile?.Server?.Password;
                 }
@@ -147,7 +147,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
                                 server.Password = model.ClientPassword;
                             else {
                                 var clientSettingsFile = _globalAppSettings.GetSnapshot().GetDeploymentContent();
-                                DeploymentFileHelper.AssertNotNull(clientSettingsFile, false);
+                                DeploymentFileHelper.PreparePasswordsIfAny(clientSettingsFile, false);
                                 
                                 server.Password =
                                     clientSettingsFile?.Server?.Password;
@@ -160,7 +160,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
                 deploymentSettingsFile.Server = server;
             }
 
-            DeploymentFileHelper.AssertNotNull(deploymentSettingsFile);
+            DeploymentFileHelper.PreparePasswordsIfAny(deploymentSettingsFile);
             deploymentSettingsFile._override = "forbid";
 
             if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed) == false) {
