@@ -55,9 +55,7 @@ public class SetupObsoleteController : Controller
             return null;
 
         DeploymentFileHelper.PreparePasswords(deploymentFile, true);
-        var modelFromJson = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
-
-        return modelFromJson;
+        return JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
     }
 
     [Authorize]
@@ -183,7 +181,7 @@ public class SetupObsoleteController : Controller
                 newDeploymentFile.Licensing.License = "trial";
         }
 
-        ParseJsonTackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+        ParseJsonTrackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
         newDeploymentFile.Tracking.AwayWhenInactiveFor = awayWhenInactiveFor;
         newDeploymentFile.PrivacyAndNotifications.ComingFromAwayNotification = !hideIcon && showAwayView;
@@ -258,20 +256,16 @@ public class SetupObsoleteController : Controller
         //Create xml     
         string modelSerializedToXml;
 
-        var deploymentFile = savedDeploymentFile;
-
         var xmlSerializer = new MemoryXmlSerializer<ManicTimeSettings>();
 
         Response.Headers.Add("Content-Disposition", "attachment; filename=ManicTimeSettings.xml");
         Response.ContentType = MediaTypes.ApplicationXml;
 
-        var modelFromJson = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
+        var modelFromJson = JsonDeploymentFile.CreateManicTimeSettingsFromJson(savedDeploymentFile);
 
         modelSerializedToXml = xmlSerializer.Serialize(modelFromJson, false, true, true);
 
-        var memStream = new MemoryStream(new UTF8Encoding(true).GetBytes(modelSerializedToXml));
-
-        return memStream;
+        return new MemoryStream(new UTF8Encoding(true).GetBytes(modelSerializedToXml));
     }
 
     private async Task<JsonDeploymentFile> SaveSetupSettingsJsonAsync(JsonDeploymentFile newDeploymentFile, bool updatePassword, bool updateClientPassword, CancellationToken cancellationToken)
@@ -314,7 +308,7 @@ public class SetupObsoleteController : Controller
         return str?.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
     }
 
-    private void ParseJsonTackingSchedule(JsonDeploymentFile jsonDeploymentFile, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
+    private void ParseJsonTrackingSchedule(JsonDeploymentFile jsonDeploymentFile, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
     {
         if (!trackingScheduleEnabled || trackingScheduleWeekdays == null)
             return;

@@ -40,8 +40,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
             var generateFrom = from.GetMaxTime(_from);
             var generateTo = to.GetMinTime(_to);
 
-            var dates = generateFrom.GetDatesBetween(generateTo, _daysOfWeek).ToArray();
-            return dates;
+            return generateFrom.GetDatesBetween(generateTo, _daysOfWeek).ToArray();
         }
 
         private void GenerateColumns(TotalType totalType, DateTime from, DateTime to)

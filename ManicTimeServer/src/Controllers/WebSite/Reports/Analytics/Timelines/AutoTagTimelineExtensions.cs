@@ -64,10 +64,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
                         a => a.environment.EnvironmentId,
                         a => (a.sort, a.environment.Visibility));
             }
-            var timelineToUse = timelines
+            return timelines
                 .MatchTimelineRule(timeline, pluginTimelineKeyMap)
                 .MinBy(a => GetEnvironmentRank(a.EnvironmentId));
-            return timelineToUse;
 
 
             int GetEnvironmentRank(string environmentId)
@@ -104,10 +103,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
 
             if (timeline.IsLocal)
             {
-                var result = timelines
+                return timelines
                     .Where(a => a.Schema.Type.Name == timeline.SchemaName)
                     .ToArray();
-                return result;
             }
 
             if (timeline.IsTimelineKeyGlobal)

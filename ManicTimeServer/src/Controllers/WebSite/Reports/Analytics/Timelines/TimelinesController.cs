@@ -172,7 +172,7 @@ public class TimelinesController : Controller
 
                 Timeline[] timelinesVisibleToCurrent = await _timelineServiceHelper.GetTimelinesVisibleToCurrentUserAsync(await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
                 var autoTagService = new AutoTagFactory.AutoTagService(clientAutoTagSettings, _queryEvaluationService,
-                    (a, _) => AutoTagTimelineExtensions.MatchTimelineRuleFirstOrDefault(timelinesVisibleToCurrent, a, _, snapshot)?.TimelineKey);
+                    (a, timelineKeyMap) => AutoTagTimelineExtensions.MatchTimelineRuleFirstOrDefault(timelinesVisibleToCurrent, a, timelineKeyMap, snapshot)?.TimelineKey);
                 string? tagTimelineKey = timelinesVisibleToCurrent.FirstOrDefault(a => a.Schema.Type.Name == "ManicTime/Tags")?.TimelineKey;
                 string[] timelinesVisibleToCurrentKeys = timelinesVisibleToCurrent.Select(a => a.TimelineKey).ToArray();
                 var activitiesByTimelineKey = new Dictionary<string, ActivityReportActivity[]>();
@@ -181,7 +181,7 @@ public class TimelinesController : Controller
                     clientAutoTagSettings,
                     timelinesVisibleToCurrentKeys,
                     tagTimelineKey,
-                    (rule, _) => AutoTagTimelineExtensions.MatchTimelineRuleFirstOrDefault(timelinesVisibleToCurrent, rule, _, snapshot)?.TimelineKey);
+                    (rule, timelineKeyMap) => AutoTagTimelineExtensions.MatchTimelineRuleFirstOrDefault(timelinesVisibleToCurrent, rule, timelineKeyMap, snapshot)?.TimelineKey);
 
                 foreach (string referencedTimelineKey in timelineKeyOfReferences)
                 {
@@ -202,7 +202,7 @@ public class TimelinesController : Controller
                         ExternalSourceActivityReaderResult result = await externalSourceActivityReader
                             .GetActivitiesAsync(referencedTimeline, fromTime, toTime, timezoneOffset, cancellationToken).ConfigureAwait(false);
 
-                        List<ReportGroup> groups2 = result.Groups.Values.Select(a => new ReportGroup
+                        List<ReportGroup> sourceGroups = result.Groups.Values.Select(a => new ReportGroup
                         {
                             GroupId = 0,
                             Name = a.Name,
@@ -211,25 +211,19 @@ public class TimelinesController : Controller
                             Key = a.GroupId,
                         }).ToList();
 
-                        ActivityReportActivity[] activities2 = result.Activities.Values.Select(a =>
-                        {
-
-                            ActivityReportActivity activity = new ActivityReportActivity
+                        ActivityReportActivity[] sourceActivities = result.Activities.Values.Select(a => new ActivityReportActivity
                             {
                                 ActivityId = 0,
                                 TimelineKey = referencedTimeline.TimelineKey,
                                 TimelinePublishKey = referencedTimeline.PublishKey,
                                 Name = a.Name ?? a.Description, // name is optional, fallback to description
                                 GroupId = 0,
-                                Group = groups2.FirstOrDefault(),
+                                Group = sourceGroups.FirstOrDefault(),
                                 StartTime = a.StartTime.DateTime < fromTime ? fromTime : a.StartTime.DateTime,
                                 EndTime = a.EndTime.DateTime > toTime ? toTime : a.EndTime.DateTime,
-                            };
+                            }).ToArray();
 
-                            return activity;
-                        }).ToArray();
-
-                        activitiesByTimelineKey.Add(referencedTimeline.TimelineKey, activities2);
+                        activitiesByTimelineKey.Add(referencedTimeline.TimelineKey, sourceActivities);
                     }
                     else
                     {
@@ -252,8 +246,8 @@ public class TimelinesController : Controller
                         }
                     }
                 }
-                AutoTagSourceActivity[] createAutoTagSourceActivities = AutoTagFactory.Helpers.AutoTagActivityHelper.CreateAutoTagSourceActivities(activitiesByTimelineKey);
-                ActivityReportActivity[] autoTagActivities = autoTagService.GetActivities<ActivityReportActivity>(createAutoTagSourceActivities, tagTimelineKey);
+                AutoTagSourceActivity[] autoTagSourceActivities = AutoTagFactory.Helpers.AutoTagActivityHelper.CreateAutoTagSourceActivities(activitiesByTimelineKey);
+                ActivityReportActivity[] autoTagActivities = autoTagService.GetActivities<ActivityReportActivity>(autoTagSourceActivities, tagTimelineKey);
 
                 activities.AddRange(autoTagActivities.Select(a => new TimelineDetailsActivityViewModel(
                         a,
@@ -357,9 +351,8 @@ public class TimelinesController : Controller
     [Route("tagEditorTags")]
     public async Task<ActionResult<TagEditorModel>> GetTagEditorTags(int userId, CancellationToken cancellationToken)
     {
-        var tags =
+        return
             await _tagEditorService.GetTagEditorTags(userId == 0 ? _userAccessor.User.UserId : userId, cancellationToken);
-        return tags;
     }
 
     [Authorize]
@@ -405,12 +398,9 @@ public class TimelinesController : Controller
                 Operation.ViewTimelines))
             return null;
         
-        var viewHelper = _timelineViewHelper;
-        PersonalTimelinesResult result = await viewHelper.GetPersonalTimelineResultAsync(environment.OwnerId.ToString(), false,
+        return await _timelineViewHelper.GetPersonalTimelineResultAsync(environment.OwnerId.ToString(), false,
                 _globalAppSettings.GetSnapshot().GetDayStartShift(),
                 cancellationToken);
-    
-        return result;
     }
 
     private TimelineDetailsGroupViewModel[] CreateGroups(ActivityReportActivity[] activities)
@@ -531,18 +521,18 @@ public class TimelinesController : Controller
             environmentId, diff.Select(CreateScreenshotResource).ToArray());
     }
 
-    private static ScreenshotListModel CreateGenerateThumbnails(string a, ScreenshotModel[] c, string? d = null)
+    private static ScreenshotListModel CreateGenerateThumbnails(string environmentId, ScreenshotModel[] screenshots, string? updatedAfterTimestamp = null)
     {
-        return new (a, c, d);
+        return new (environmentId, screenshots, updatedAfterTimestamp);
     }
 
-    private static ScreenshotModel CreateScreenshotResource(ScreenshotListUpdateDiff a)
+    private static ScreenshotModel CreateScreenshotResource(ScreenshotListUpdateDiff diff)
     {
-        DateTime time = a.Key.Time.DateTime;
-        ScreenshotSizeModel? screenshotSize = a.Key.Width == null || a.Key.Height == null ? null : ScreenshotSizeModel.GetScreenshotSize(a.Key.Width.Value, a.Key.Height.Value);
+        DateTime time = diff.Key.Time.DateTime;
+        ScreenshotSizeModel? screenshotSize = diff.Key.Width == null || diff.Key.Height == null ? null : ScreenshotSizeModel.GetScreenshotSize(diff.Key.Width.Value, diff.Key.Height.Value);
 
-        return new ScreenshotModel(time, screenshotSize, a.Key.ApplicationChanged ?? false,
-            a.ScreenshotFileUrl, a.ThumbnailUrl, a.Key.Time.Offset.Hours);
+        return new ScreenshotModel(time, screenshotSize, diff.Key.ApplicationChanged ?? false,
+            diff.ScreenshotFileUrl, diff.ThumbnailUrl, diff.Key.Time.Offset.Hours);
     }
 
     [Authorize]
@@ -612,9 +602,9 @@ public class TimelinesController : Controller
 
         foreach (string key in deleteScreenshotsDto.TimelineKeys)
         {
-            Timeline timelines = await _timelineService.GetTimelineAsync(key, cancellationToken);
+            Timeline requestedTimeline = await _timelineService.GetTimelineAsync(key, cancellationToken);
 
-            GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(timelines, timelines?.OwnerId == _userAccessor.User.UserId
+            GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(requestedTimeline, requestedTimeline?.OwnerId == _userAccessor.User.UserId
                     ? TimelineAccessType.Edit
                     : TimelineAccessType.EditOther, false,
                 cancellationToken);
@@ -644,10 +634,10 @@ public class TimelinesController : Controller
         if (deleteTimelineActivitiesDto.TimelineKeys == null)
             throw new ArgumentNullException(nameof(deleteTimelineActivitiesDto.TimelineKeys));
 
-        Timeline timelines = await _timelineService.GetTimelineAsync(deleteTimelineActivitiesDto.TimelineKeys.Single(), cancellationToken);
+        Timeline requestedTimeline = await _timelineService.GetTimelineAsync(deleteTimelineActivitiesDto.TimelineKeys.Single(), cancellationToken);
 
-        GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(timelines,
-            timelines?.OwnerId == _userAccessor.User.UserId ? TimelineAccessType.Edit : TimelineAccessType.EditOther, false,
+        GetTimelineResult timeline = await _timelineHandlerHelper.GetTimelineAsync(requestedTimeline,
+            requestedTimeline?.OwnerId == _userAccessor.User.UserId ? TimelineAccessType.Edit : TimelineAccessType.EditOther, false,
             cancellationToken);
 
         if (timeline == null)
@@ -702,9 +692,7 @@ public class TimelinesController : Controller
             return null;
         }
 
-        CaptureFile file = _screenshotStorageService.CreateCaptureFile(userId, storageId, time, width, height, fileSize, appChanged, extension);
-        
-        return file;
+        return _screenshotStorageService.CreateCaptureFile(userId, storageId, time, width, height, fileSize, appChanged, extension);
     }
 
     private async Task DeleteScreenshotsAsync(int? userId, string storageId, Interval<long>[] selections,
