@@ -12,20 +12,20 @@ public class GoogleCalendarPlugin
     private const string Id = "ManicTime.Server.GoogleCalendar";
 
     public GoogleCalendarPlugin(
-        ConnectionRegistry pluginAppRegistry,
+        ConnectionRegistry connectionRegistry,
         TimelineSourceRegistry timelineSourceRegistry,
         IServiceProvider serviceProvider)
     {
-        Initialize(pluginAppRegistry, timelineSourceRegistry, new GoogleCalendarServiceProvider(serviceProvider));
+        Initialize(connectionRegistry, timelineSourceRegistry, new GoogleCalendarServiceProvider(serviceProvider));
     }
 
     public static void Initialize(
-        ConnectionRegistry pluginAppRegistry,
+        ConnectionRegistry connectionRegistry,
         TimelineSourceRegistry timelineSourceRegistry,
         GoogleCalendarServiceProvider googleCalendarServiceProvider)
     {
         GoogleCalendarServiceProvider.Instance = googleCalendarServiceProvider;
-        pluginAppRegistry.Register(Id, googleCalendarServiceProvider.GetConnectionProvider());
+        connectionRegistry.Register(Id, googleCalendarServiceProvider.GetConnectionProvider());
         timelineSourceRegistry.RegisterExternalSourceActivityReader(SettingsService.TimelineSourceName, googleCalendarServiceProvider.GetActivityReader());
     }
 }

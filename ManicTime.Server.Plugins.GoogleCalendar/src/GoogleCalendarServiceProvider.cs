@@ -47,7 +47,7 @@ public class GoogleCalendarServiceProvider
         });
         _connectionUrls = new Lazy<ConnectionUrls>(() =>
         {
-            return new ConnectionUrls("googlecalendar");
+            return new ConnectionUrls(Urls.PluginRoot);
         });
         _authenticationSessionService = new Lazy<AuthenticationSessionService>(() =>
         {
@@ -74,7 +74,7 @@ public class GoogleCalendarServiceProvider
         {
             var translationCache = serviceProvider.GetService<TranslationCache>();
             var settingsService = GetSettingsService();
-            var serverAuthenticationSessionService = new ServerAuthenticationSessionService(
+            return new ServerAuthenticationSessionService(
                 GetAuthenticationSessionService(),
                 translationCache,
                 settingsService,
@@ -82,7 +82,6 @@ public class GoogleCalendarServiceProvider
                 serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<ServerAuthenticationSessionService>(),
                 GetAccessTokenCache(),
                 serviceProvider.GetService<ITenantAccessor>());
-            return serverAuthenticationSessionService;
         });
         _dataAccessApi = new Lazy<DataAccessApi>(() =>
         {
@@ -101,8 +100,7 @@ public class GoogleCalendarServiceProvider
             var authenticationSessionService = GetAuthenticationSessionService();
             var httpContextAccessor = serviceProvider.GetRequiredService<IHttpContextAccessor>();
             var dataAccessApi = GetDataAccessApi();
-            var settingsService = new SettingsService(dataAccessApi, globalAppSettings, timelineService, userDatabase, translationCache, connectionUrls, secretCipher, webHostConfiguration, authenticationSessionService, httpContextAccessor);
-            return settingsService;
+            return new SettingsService(dataAccessApi, globalAppSettings, timelineService, userDatabase, translationCache, connectionUrls, secretCipher, webHostConfiguration, authenticationSessionService, httpContextAccessor);
         });
         _garbageCollector = new Lazy<GarbageCollector>(() =>
         {

@@ -13,9 +13,9 @@ public class MailUrlBuilder
         _globalAppSettings = globalAppSettings;
     }
 
-    public string GetServerUrlAsync() => _globalAppSettings.GetSnapshot().GetActualServerUrl();
+    public string GetServerUrl() => _globalAppSettings.GetSnapshot().GetActualServerUrl();
 
     /// <summary>The page where a user sets a password with the secret of the mail; the type is a <see cref="SetPasswordMailTemplates"/>.</summary>
     public string GetSetPasswordUrl(string secret, int setPasswordUrlType)
-        => $"{GetServerUrlAsync()}/set-password?type={setPasswordUrlType}&secret={Uri.EscapeDataString(secret)}";
+        => $"{GetServerUrl()}/set-password?type={setPasswordUrlType}&secret={Uri.EscapeDataString(secret)}";
 }

@@ -123,12 +123,12 @@ namespace Oblatix.ManicTime.Server.Mailing
             if (!IsYearlySelected)
                 return false;
 
-            var a = !emailState.YearlyLastSent.HasValue || emailState.YearlyLastSent.Value.Year < today.Year;
+            var notSentYet = !emailState.YearlyLastSent.HasValue || emailState.YearlyLastSent.Value.Year < today.Year;
 
             var lastYear = today.Year - 1;
-            var b = activeTimeRange == null || activeTimeRange.Item1.Year <= lastYear;
+            var activeBefore = activeTimeRange == null || activeTimeRange.Item1.Year <= lastYear;
 
-            return b && a;
+            return activeBefore && notSentYet;
         }
 
         private bool ShouldSendMonthlyMail(EmailReportState reportState, bool isMonthlySelected, Tuple<Date, Date> activeTimeRange, DateOnly today)
@@ -136,11 +136,11 @@ namespace Oblatix.ManicTime.Server.Mailing
             if (!isMonthlySelected)
                 return false;
 
-            var a = !reportState.MonthlyLastSent.HasValue || DateOnly.FromDateTime(reportState.MonthlyLastSent.Value).MonthStart() < today.MonthStart();
+            var notSentYet = !reportState.MonthlyLastSent.HasValue || DateOnly.FromDateTime(reportState.MonthlyLastSent.Value).MonthStart() < today.MonthStart();
 
-            var b = activeTimeRange == null || activeTimeRange.Item1.ToDateOnly().MonthStart() < today.MonthStart();
+            var activeBefore = activeTimeRange == null || activeTimeRange.Item1.ToDateOnly().MonthStart() < today.MonthStart();
 
-            return b && a;
+            return activeBefore && notSentYet;
         }
 
         private bool ShouldSendWeeklyMail(EmailReportState reportState, bool isWeeklySelected, Tuple<Date, Date> activeTimeRange, DayOfWeek firstDayOfWeek, DateOnly today)
@@ -148,32 +148,32 @@ namespace Oblatix.ManicTime.Server.Mailing
             if (!isWeeklySelected)
                 return false;
 
-            var a = !reportState.WeeklyLastSent.HasValue
+            var notSentYet = !reportState.WeeklyLastSent.HasValue
                     || today.WeekStart(firstDayOfWeek) > DateOnly.FromDateTime(reportState.WeeklyLastSent.Value).WeekStart(firstDayOfWeek)
                     && today.Year >= reportState.WeeklyLastSent.Value.Year;
 
-            var b = activeTimeRange == null
+            var activeBefore = activeTimeRange == null
                     || activeTimeRange.Item1.Year < today.Year
                     || activeTimeRange.Item1.ToDateOnly().WeekStart(firstDayOfWeek) < today.WeekStart(firstDayOfWeek);
 
-            return b && a;
+            return activeBefore && notSentYet;
         }
 
-        private Mail[] GenerateMailMessages(string fromMailAddress, string fromMail, string[] recipients, IMailTemplateViewModel mailTemplateViewModel)
+        private Mail[] GenerateMailMessages(string fromMailAddress, string fromDisplayName, string[] recipients, IMailTemplateViewModel mailTemplateViewModel)
         {
             var htmlContent = _viewRenderer.RenderViewToString(mailTemplateViewModel.TemplateName, mailTemplateViewModel);
 
             return new[]
             {
-                CreateMail(fromMailAddress, fromMail, recipients, mailTemplateViewModel.Subject, htmlContent, GetAttachments())
+                CreateMail(fromMailAddress, fromDisplayName, recipients, mailTemplateViewModel.Subject, htmlContent, GetAttachments())
             };
         }
 
-        private Mail CreateMail(string fromMailAddress, string fromMail, string[] recipients, string subject, string htmlContent, IEnumerable<Attachment> attachments)
+        private Mail CreateMail(string fromMailAddress, string fromDisplayName, string[] recipients, string subject, string htmlContent, IEnumerable<Attachment> attachments)
         {
             var mail = new Mail
             {
-                From = new MailAddress(fromMailAddress, string.IsNullOrEmpty(fromMail) ? fromMailAddress : fromMail),
+                From = new MailAddress(fromMailAddress, string.IsNullOrEmpty(fromDisplayName) ? fromMailAddress : fromDisplayName),
             };
             recipients.Each(r => mail.To.Add(new MailAddress(r)));
             mail.Subject = subject;
@@ -311,7 +311,7 @@ namespace Oblatix.ManicTime.Server.Mailing
 
             var settingsSnapshot = _globalAppSettings.GetSnapshot();
             var firstDayOfWeek = settingsSnapshot.GetGeneralFirstDayOfWeek();
-            var emailUsername = settingsSnapshot.GetEmailFromDisplayName();
+            var fromDisplayName = settingsSnapshot.GetEmailFromDisplayName();
 
             var emailReports = settingsSnapshot.GetEmailReportingReports();
             var emailStates = settingsSnapshot.GetEmailReportingStateReports();
@@ -342,7 +342,7 @@ namespace Oblatix.ManicTime.Server.Mailing
                         subjectTemplate: emailReport.Subject,
                         translation,
                         cancellationToken).ConfigureAwait(false);
-                    var mailMessages = GenerateMailMessages(settingsSnapshot.GetFromMailAddressFromSettings(), emailUsername, emailReport.Recipients, mailTemplateViewModel)
+                    var mailMessages = GenerateMailMessages(settingsSnapshot.GetFromMailAddressFromSettings(), fromDisplayName, emailReport.Recipients, mailTemplateViewModel)
                         .Select(mm => Tuple.Create(mm, emailReport, emailStateWithSameId, rt));
 
                     allMailMessages.AddRange(mailMessages);
@@ -395,7 +395,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             var translation = await _translationCache.GetTranslationAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
             var mailTemplateViewModel = new MailTestTemplateViewModel
             {
-                ServerUrl = _mailUrlBuilder.GetServerUrlAsync(),
+                ServerUrl = _mailUrlBuilder.GetServerUrl(),
                 Subject = translation.Mapper.GetValueOrDefault("emailMessage.testEmailSubject"),
                 Translation = translation
             };

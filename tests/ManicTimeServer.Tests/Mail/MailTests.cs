@@ -179,7 +179,7 @@ public sealed class MailTests : IDisposable
         Assert.Contains("<td>2025-07-01</td>", mail.HtmlContent);
         Assert.Contains("<td>2025-07-04</td>", mail.HtmlContent);
         Assert.Null(await factory.CreateNewLeaveMailAsync(leave, default));
-        var notification = factory.CreateNewLeaveNotificationAsync(leave);
+        var notification = factory.CreateNewLeaveNotification(leave);
         Assert.Equal((boss.UserId, "approveLeave/3"), (notification.UserId, notification.Key));
     }
 
@@ -197,9 +197,9 @@ public sealed class MailTests : IDisposable
         Assert.Equal("Your leave from 21.12.2026 to 24.12.2026 was denied.", Text(await factory.CreateLeaveDeniedNotificationAsync(leave, null, default)));
         var all = new[]
         {
-            factory.CreateNewLeaveNotificationAsync(leave), factory.CreateNewLeaveDeleteRequestNotificationAsync(leave),
-            factory.CreateNewLeaveForOtherUserNotificationAsync(leave), factory.CreateUpdatedLeaveForOtherUseNotificationAsync(leave),
-            factory.CreateLeaveApprovedNotificationAsync(leave), factory.CreateLeaveDeleteApprovedNotificationAsync(leave),
+            factory.CreateNewLeaveNotification(leave), factory.CreateNewLeaveDeleteRequestNotification(leave),
+            factory.CreateNewLeaveForOtherUserNotification(leave), factory.CreateUpdatedLeaveForOtherUserNotification(leave),
+            factory.CreateLeaveApprovedNotification(leave), factory.CreateLeaveDeleteApprovedNotification(leave),
             await factory.CreateLeaveDeleteDeniedNotificationAsync(leave, "No", default),
         };
         Assert.All(all, n => Assert.DoesNotContain("[", Text(n)));

@@ -38,7 +38,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests
 			_razorViewToStringRenderer = razorViewToStringRenderer;
 		}
 
-		public CreateNotification CreateNewLeaveNotificationAsync(Leave leave)
+		public CreateNotification CreateNewLeaveNotification(Leave leave)
 		{
 			if (!leave.ApproverId.HasValue)
 			{
@@ -54,7 +54,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests
 				null);
 		}
 
-		public CreateNotification CreateNewLeaveDeleteRequestNotificationAsync(Leave leave)
+		public CreateNotification CreateNewLeaveDeleteRequestNotification(Leave leave)
 		{
 			if (!leave.ApproverId.HasValue)
 			{
@@ -70,7 +70,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests
 				null);
 		}
 
-		public CreateNotification CreateNewLeaveForOtherUserNotificationAsync(Leave leave)
+		public CreateNotification CreateNewLeaveForOtherUserNotification(Leave leave)
 		{
 			var dateFormat = _appSettings.GetSnapshot().GetDisplayDateFormat();
 
@@ -87,7 +87,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests
 				}));
 		}
 
-		public CreateNotification CreateUpdatedLeaveForOtherUseNotificationAsync(Leave leave)
+		public CreateNotification CreateUpdatedLeaveForOtherUserNotification(Leave leave)
 		{
 			var dateFormat = _appSettings.GetSnapshot().GetDisplayDateFormat();
 
@@ -104,7 +104,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests
 				}));
 		}
 
-		public CreateNotification CreateLeaveApprovedNotificationAsync(Leave leave)
+		public CreateNotification CreateLeaveApprovedNotification(Leave leave)
 		{
 			if (!leave.ApproverId.HasValue)
 			{
@@ -156,7 +156,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveRequests
 				}));
 		}
 
-		public CreateNotification CreateLeaveDeleteApprovedNotificationAsync(Leave leave)
+		public CreateNotification CreateLeaveDeleteApprovedNotification(Leave leave)
 		{
 			if (!leave.ApproverId.HasValue)
 			{

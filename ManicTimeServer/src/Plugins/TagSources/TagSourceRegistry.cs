@@ -5,17 +5,17 @@ namespace Oblatix.ManicTime.Server.Plugins.TagSources;
 
 public class TagSourceRegistry
 {
-    private readonly Dictionary<string, ITagSource> _getListItems = new();
+    private readonly Dictionary<string, ITagSource> _tagSources = new();
 
     public void Register(string pluginId, ITagSource tagSource)
     {
-        _getListItems.Add(pluginId, tagSource);
+        _tagSources.Add(pluginId, tagSource);
     }
 
     public void Unregister(string pluginId)
     {
-        _getListItems.Remove(pluginId);
+        _tagSources.Remove(pluginId);
     }
 
-    public IReadOnlyList<ITagSource> GetTagSources => _getListItems.Values.ToList();
+    public IReadOnlyList<ITagSource> GetTagSources => _tagSources.Values.ToList();
 }
